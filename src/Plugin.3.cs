@@ -14,17 +14,6 @@ using GUIControl = UnityEngine.GUI;
 
 namespace AdminManager {
     public partial class Plugin : BaseUnityPlugin {
-        private sealed class KnownPlayer { public long Id; public string Name, Host; public long LastSeen; public bool Online; }
-        private sealed class PendingTeleport { public long Requester, Peer; public string Description; public float Expires; }
-        private sealed class OwnedFreeze {
-            public Player Player;
-            public Rigidbody Body;
-            public RigidbodyConstraints Constraints;
-            public Vector3 Position;
-            public Quaternion Rotation;
-        }
-        private sealed class FreezeRequest { public long Owner, Requester; public bool Frozen, Confirmed; public float Expires; }
-
         private static void RPC_Teleport(long sender, long target, bool bring) {
             if (DenyQuarantined(sender)) return;
             try {

@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 
 namespace AdminManager
 {
-    [BepInPlugin("adminmanager", "Admin Manager", "1.0.2")]
     public partial class Plugin : BaseUnityPlugin
     {
         // ---- GUI ----
