@@ -15,5 +15,24 @@ namespace AdminManager.Tests
             Assert.DoesNotContain("Harmony patch skipped", output);
             Assert.DoesNotContain("Exception", output);
         }
+
+        [Fact]
+        public void HostAndClientConnectAndTheWindowToggles()
+        {
+            int port = GameProcess.FreePort();
+            using var host = GameProcess.Host("Alice", port);
+            host.WaitFor("Admin Manager RPC registered.");
+            using var client = GameProcess.Join("Bob", port);
+            client.WaitFor("Admin Manager RPC registered.");
+            client.WaitFor("Spawned Bob");
+            host.WaitFor("Player Bob connected");
+            Assert.Contains("player Bob ", host.World());
+
+            host.Send("key F4");
+            host.Await("Admin Manager  v1.0.2  |  Admin  |  host");
+            Assert.Contains("button \"World Settings\"", host.Screen());
+            host.Send("key F4");
+            Assert.DoesNotContain("window \"Admin Manager\"", host.Screen());
+        }
     }
 }
