@@ -78,7 +78,7 @@ namespace AdminManager.Tests
         }
 
         // Runs `wait TEXT` in the instance: text printed after the last command, or drawn.
-        public void Await(string text, int timeoutMs = 40000)
+        public void Await(string text, int timeoutMs = 30000)
         {
             int mark = Mark;
             Send("wait " + text);

@@ -177,7 +177,7 @@ namespace StandIn
                 case "world": System.Console.Out.Write(WorldReport.Describe()); break;
                 case "spawn": Spawn(rest); s_delayFrames = 1; break;
                 case "give": Give(rest); s_delayFrames = 1; break;
-                case "wait": s_waitText = rest; s_waitUntil = Time.unscaledTime + 60f; break;
+                case "wait": s_waitText = rest; s_waitUntil = Time.unscaledTime + 30f; break;
                 case "quit": s_quit = true; break;
                 default: System.Console.Out.WriteLine("unknown command: " + command); break;
             }
