@@ -197,6 +197,7 @@ public class ZNet : MonoBehaviour
     {
         m_connectionStatus = (ConnectionStatus)error;
         GameLog.Info("Connection error: " + m_connectionStatus);
+        if (!m_isServer) Disconnect(GetPeer(rpc));
     }
 
     void RPC_PlayerList(ZRpc rpc, ZPackage pkg)
@@ -278,7 +279,7 @@ public class ZNet : MonoBehaviour
 
     public void Disconnect(ZNetPeer peer)
     {
-        if (!m_peers.Remove(peer)) return;
+        if (peer == null || !m_peers.Remove(peer)) return;
         peer.m_socket.Close();
         if (m_isServer)
         {
