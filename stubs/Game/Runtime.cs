@@ -153,7 +153,7 @@ namespace StandIn
                     {
                         int cut = rest.LastIndexOf(' ');
                         int frames = cut > 0 && int.TryParse(rest.Substring(cut + 1), out int n) ? n : 1;
-                        InputState.Hold(cut > 0 ? rest.Substring(0, cut) : rest, frames);
+                        foreach (string name in (cut > 0 ? rest.Substring(0, cut) : rest).Split('+')) InputState.Hold(name.Trim(), frames);
                         s_delayFrames = frames + 1;
                         break;
                     }
