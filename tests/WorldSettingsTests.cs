@@ -40,8 +40,9 @@ namespace AdminManager.Tests
             Directory.CreateDirectory(root);
             File.WriteAllText(Path.Combine(root, "adminlist.txt"), BobAccount + "\n");
             using (var host = GameProcess.Host("Alice", port, root))
-            using (var bob = GameProcess.Join("Bob", port))
             {
+                host.WaitFor("Hosting world");
+                using var bob = GameProcess.Join("Bob", port);
                 bob.WaitFor("Joined world TestWorld as a server admin");
                 host.WaitFor("Player Bob connected");
                 OpenTab(bob);
@@ -73,8 +74,9 @@ namespace AdminManager.Tests
             // Restarted without Bob on the game's admin list: the keys stayed, and Bob as a mod admin has no tab.
             File.Delete(Path.Combine(root, "adminlist.txt"));
             using (var host = GameProcess.Host("Alice", port, root))
-            using (var bob = GameProcess.Join("Bob", port))
             {
+                host.WaitFor("Hosting world");
+                using var bob = GameProcess.Join("Bob", port);
                 host.WaitFor("Player Bob connected");
                 Assert.Contains("nomap", Keys(host));
                 Assert.Contains("resourcerate 200", Keys(host));
