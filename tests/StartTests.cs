@@ -26,6 +26,8 @@ namespace AdminManager.Tests
             client.WaitFor("Admin Manager RPC registered.");
             client.WaitFor("Spawned Bob");
             host.WaitFor("Player Bob connected");
+            // Bob's character reaches the host after Bob has joined.
+            for (int i = 0; i < 50 && !host.World().Contains("player Bob "); i++) System.Threading.Thread.Sleep(200);
             Assert.Contains("player Bob ", host.World());
 
             host.Send("key F4");
