@@ -251,9 +251,9 @@ public class ZNet : MonoBehaviour
         foreach (ZNetPeer peer in m_peers.ToArray())
         {
             while (peer.m_socket.m_received.TryDequeue(out byte[] data) && m_peers.Contains(peer)) peer.m_rpc.Handle(data);
-            if (instance != this) return;
+            if (!ReferenceEquals(instance, this)) return; // by reference: a destroyed ZNet equals null
             if (!peer.m_socket.IsConnected() || (peer.m_disconnectAt >= 0f && Time.unscaledTime >= peer.m_disconnectAt)) Disconnect(peer);
-            if (instance != this) return;
+            if (!ReferenceEquals(instance, this)) return;
         }
         ZDOMan.instance.Update();
         if (m_isServer)
