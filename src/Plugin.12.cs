@@ -279,9 +279,11 @@ namespace AdminManager
         private static void RPC_Perms(long sender, string data)
         {
             if (!IsServerMessage(sender)) return;
+            string before = SerializePerms(true);
             m_hostPlayerId = ParsePerms(data);
-            // A revoked permission switches its cheat off at once instead of waiting for a toggle.
-            if (m_instance != null) m_instance.EnforcePerms();
+            // A revoked permission switches its cheat off at once instead of waiting for a toggle;
+            // the 3-second poll that changes nothing leaves an ability an admin gave alone.
+            if (m_instance != null && SerializePerms(true) != before) m_instance.EnforcePerms();
         }
 
         // ── Bans ───────────────────────────────────────────────────────────
