@@ -279,11 +279,11 @@ namespace AdminManager
         private static void RPC_Perms(long sender, string data)
         {
             if (!IsServerMessage(sender)) return;
-            string before = SerializePerms(true);
+            string[] before = SerializePerms(false).Split('\n');
             m_hostPlayerId = ParsePerms(data);
             // A revoked permission switches its cheat off at once instead of waiting for a toggle;
-            // the 3-second poll that changes nothing leaves an ability an admin gave alone.
-            if (m_instance != null && SerializePerms(true) != before) m_instance.EnforcePerms();
+            // a poll that revokes nothing leaves an ability an admin gave alone.
+            if (m_instance != null && before.Except(SerializePerms(false).Split('\n')).Any(row => row.Length > 0)) m_instance.EnforcePerms();
         }
 
         // ── Bans ───────────────────────────────────────────────────────────
