@@ -166,6 +166,31 @@ namespace AdminManager.Tests
         }
 
         [Fact]
+        public void OtherOnlinePlayersActOnAPlayerNotLoadedHere()
+        {
+            int port = Port(ref s_port);
+            using var host = HostOnPlayers(port);
+            using var bob = Join("Bob", port);
+            bob.Send("give Wood 10", "goto 500 0");
+            bob.WaitFor("Bob went to");
+            host.Send("key F4", "click Players");
+            host.Await("Other online players (outside character view)");
+            host.Send("click Bob");
+            host.Await("Admin preview |");
+            Assert.Contains("button tip=\"Wood\"", host.Screen());
+            host.Send("click Freeze");
+            host.Await("Player frozen.");
+            Until(bob, "Bob", l => l.Contains("constraints=FreezeAll"));
+            host.Send("click Unfreeze");
+            host.Await("Player unfrozen.");
+            host.Send("click Bring Player");
+            host.Await("Bring player started.");
+            float[] aliceAt = Pos(host.PlayerLine("Alice"));
+            Near(new[] { aliceAt[0] + 2f, aliceAt[1] + 1f, aliceAt[2] }, Pos(Until(bob, "Bob", l => l.Contains("teleports=1"))));
+            Until(host, "Bob", l => l.Contains("pos=("));
+        }
+
+        [Fact]
         public void KillAndRespawnActOnTheTargetsClient()
         {
             int port = Port(ref s_port);

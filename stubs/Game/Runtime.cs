@@ -177,6 +177,7 @@ namespace StandIn
                 case "world": System.Console.Out.Write(WorldReport.Describe()); break;
                 case "spawn": Spawn(rest); s_delayFrames = 1; break;
                 case "give": Give(rest); s_delayFrames = 1; break;
+                case "goto": Goto(rest); s_delayFrames = 2; break;
                 case "wait": s_waitText = rest; s_waitUntil = Time.unscaledTime + 60f; break;
                 case "quit": s_quit = true; break;
                 default: System.Console.Out.WriteLine("unknown command: " + command); break;
@@ -197,6 +198,17 @@ namespace StandIn
             // A spawned Player is a bot: no player id, no profile name, only a stored display name.
             if (go.GetComponent<Player>() != null) zdo.Set("ValheimAIPlayerName", "Bot" + ++s_bots);
             GameLog.Info("Spawned " + prefab.name + " " + zdo.m_uid + " at " + position);
+        }
+
+        // goto X Z: the local player walks there at once (no teleport).
+        static void Goto(string args)
+        {
+            string[] parts = args.Split(' ');
+            Player local = Player.m_localPlayer;
+            if (local == null || parts.Length != 2 || !float.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float z)) { System.Console.Out.WriteLine("goto: no player or bad position: " + args); return; }
+            local.transform.position = new Vector3(x, local.transform.position.y, z);
+            GameLog.Info(GameRuntime.PlayerName + " went to " + local.transform.position);
         }
 
         // give ITEM COUNT: into the local inventory; equipment is equipped and arrives worn.

@@ -45,6 +45,10 @@ public class ZNetScene : MonoBehaviour
 
     void OnDestroy() { if (instance == this) instance = null; }
 
+    internal const float ActiveArea = 128f;
+    static bool InActiveArea(ZDO zdo) =>
+        zdo.IsOwner() || Player.m_localPlayer == null || Vector3.Distance(zdo.GetPosition(), Player.m_localPlayer.transform.position) <= ActiveArea;
+
     public GameObject GetPrefab(int hash) => m_prefabs.TryGetValue(hash, out var prefab) ? prefab : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 
@@ -76,13 +80,13 @@ public class ZNetScene : MonoBehaviour
         return go;
     }
 
-    // Objects come and go with their ZDOs.
+    // Objects come and go with their ZDOs; another's object loads only near the local player.
     void Update()
     {
         foreach (ZDO zdo in ZDOMan.instance.m_objects.Values.ToList())
-            if (!m_instances.ContainsKey(zdo)) CreateObject(zdo);
+            if (!m_instances.ContainsKey(zdo) && InActiveArea(zdo)) CreateObject(zdo);
         foreach (var entry in m_instances.ToList())
-            if (!entry.Key.IsValid() || entry.Value == null)
+            if (!entry.Key.IsValid() || entry.Value == null || !InActiveArea(entry.Key))
             {
                 m_instances.Remove(entry.Key);
                 if (entry.Value != null) Object.Destroy(entry.Value.gameObject);
