@@ -34,7 +34,7 @@ namespace BepInEx.Configuration
                 foreach (var e in m_entries)
                     if (e.Section == section && e.Key == key)
                         return e as ConfigEntry<T> ?? throw new ArgumentException("Setting [" + section + "] " + key + " is already bound with type " + e.SettingType.Name);
-                var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+                var entry = new ConfigEntry<T>(section, key, defaultValue, description);
                 if (m_orphans.TryGetValue((section, key), out var text))
                 {
                     m_orphans.Remove((section, key));
@@ -43,22 +43,6 @@ namespace BepInEx.Configuration
                 m_entries.Add(entry);
                 Save();
                 return entry;
-            }
-        }
-
-        public void Reload()
-        {
-            lock (m_lock)
-            {
-                m_orphans.Clear();
-                m_loaded = false;
-                EnsureLoaded();
-                foreach (var e in m_entries)
-                    if (m_orphans.TryGetValue((e.Section, e.Key), out var text))
-                    {
-                        m_orphans.Remove((e.Section, e.Key));
-                        if (TryParse(e.SettingType, text, out object parsed)) e.SetBoxedSilently(parsed);
-                    }
             }
         }
 
@@ -144,42 +128,35 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        internal ConfigEntryBase(ConfigFile file, string section, string key, string description)
+        internal ConfigEntryBase(string section, string key, string description)
         {
-            ConfigFile = file; Section = section; Key = key; Description = description;
+            Section = section; Key = key; Description = description;
         }
-        public ConfigFile ConfigFile { get; }
         internal string Section { get; }
         internal string Key { get; }
         internal string Description { get; }
         public abstract Type SettingType { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
         internal abstract object DefaultBoxed { get; }
-        internal abstract void SetBoxedSilently(object value);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T m_value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
-            : base(file, section, key, description)
+        internal ConfigEntry(string section, string key, T defaultValue, string description)
+            : base(section, key, description)
         {
             DefaultValue = defaultValue;
             m_value = defaultValue;
         }
 
         public T DefaultValue { get; }
-        public T Value
-        {
-            get => m_value;
-            set { m_value = value; ConfigFile.Save(); }
-        }
+        public T Value => m_value;
         public override Type SettingType => typeof(T);
-        public override object BoxedValue { get => m_value; set => Value = (T)value; }
+        public override object BoxedValue => m_value;
         internal override object DefaultBoxed => DefaultValue;
         internal void SetSilently(T value) => m_value = value;
-        internal override void SetBoxedSilently(object value) => m_value = (T)value;
     }
 
     public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
@@ -199,7 +176,6 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => m_keys != null ? m_keys.Skip(1) : Enumerable.Empty<KeyCode>();
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
 
         public override string ToString()
             => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", Modifiers.Concat(new[] { MainKey }).Select(k => k.ToString()));

@@ -11,7 +11,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; private set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         public static void SetRoot(string instanceRoot)
         {

@@ -1,10 +1,9 @@
 // Stand-in for the Unity engine: Transform and the built-in components (Renderer, colliders, Rigidbody, Light, AudioSource, Animator, Camera).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform ue_parent;
         internal List<Transform> ue_children = new List<Transform>();
@@ -17,14 +16,8 @@ namespace UnityEngine
         public Vector3 position { get => ue_position; set => ue_position = value; }
         public Quaternion rotation { get => ue_rotation; set => ue_rotation = value; }
         public Vector3 localScale { get => ue_scale; set => ue_scale = value; }
-        public Vector3 eulerAngles { get => ue_rotation.eulerAngles; set => ue_rotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => ue_rotation * Vector3.forward; set => ue_rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => ue_rotation * Vector3.right;
-        public Vector3 up => ue_rotation * Vector3.up;
+        public Vector3 forward => ue_rotation * Vector3.forward;
 
-        public Transform parent { get => ue_parent; set => SetParent(value, true); }
-        public int childCount => ue_children.Count;
-        public Transform GetChild(int index) => ue_children[index];
 
         public Transform Find(string n)
         {
@@ -39,7 +32,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (!p) p = null; // a destroyed parent counts as none
@@ -64,15 +56,11 @@ namespace UnityEngine
         }
         public Vector3 TransformVector(Vector3 v) => ue_rotation * Vector3.Scale(v, ue_scale);
         public Vector3 TransformPoint(Vector3 p) => ue_position + TransformVector(p);
-        public Vector3 TransformDirection(Vector3 d) => ue_rotation * d;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { ue_position = position; ue_rotation = rotation; }
-
-        public IEnumerator GetEnumerator() => ue_children.ToArray().GetEnumerator();
     }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
     }
 
@@ -91,7 +79,6 @@ namespace UnityEngine
     {
         public RigidbodyConstraints constraints { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -125,9 +112,6 @@ namespace UnityEngine
             => ue_parameters.Add(new AnimatorControllerParameter { name = name, type = type });
 
         public void SetFloat(int id, float value) => ue_floats[id] = value;
-        public void SetFloat(string name, float value) => ue_floats[StringToHash(name)] = value;
-        public float GetFloat(int id) => ue_floats.TryGetValue(id, out var v) ? v : 0f;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
 
         public static int StringToHash(string name)
         {

@@ -10,21 +10,16 @@ namespace UnityEngine
         public string tooltip { get; set; } = "";
         public Texture image { get; set; }
 
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(Texture image) { this.image = image; }
         public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(string text, Texture image, string tooltip) { this.text = text; this.image = image; this.tooltip = tooltip; }
 
         public static GUIContent none => new GUIContent("");
     }
 
     public sealed class GUILayoutOption
     {
-        internal readonly string ue_kind;
-        internal readonly object ue_value;
-        internal GUILayoutOption(string kind, object value) { ue_kind = kind; ue_value = value; }
+        internal GUILayoutOption() { }
     }
 
     public class RectOffset
@@ -35,8 +30,6 @@ namespace UnityEngine
         public int bottom { get; set; }
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
     }
 
@@ -55,21 +48,15 @@ namespace UnityEngine
         public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState focused { get; set; } = new GUIStyleState();
         public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
         public RectOffset border { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
         public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
-        public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
 
         public GUIStyle() { }
@@ -78,11 +65,11 @@ namespace UnityEngine
             if (other == null) return;
             name = other.name;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
+            onNormal = other.onNormal.Copy();
+            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy();
             fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
-            richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            richText = other.richText; stretchWidth = other.stretchWidth;
+            fixedHeight = other.fixedHeight;
         }
 
         static GUIStyle s_none;
@@ -99,8 +86,6 @@ namespace UnityEngine
         public GUIStyle textField { get; set; } = new GUIStyle();
         public GUIStyle toggle { get; set; } = new GUIStyle();
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
-        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle();
         public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
 
         // Custom styles first, then the built-in ones by name; a new empty style if none matches.
@@ -112,13 +97,12 @@ namespace UnityEngine
             return new GUIStyle();
         }
 
-        GUIStyle[] BuiltIn() => new[] { box, label, button, window, textField, toggle, verticalScrollbar, horizontalSlider, horizontalSliderThumb };
+        GUIStyle[] BuiltIn() => new[] { box, label, button, window, textField, toggle, verticalScrollbar };
 
         protected override void OnCloned(Object original)
         {
             box = Copy(box); label = Copy(label); button = Copy(button); window = Copy(window); textField = Copy(textField);
-            toggle = Copy(toggle); verticalScrollbar = Copy(verticalScrollbar); horizontalSlider = Copy(horizontalSlider);
-            horizontalSliderThumb = Copy(horizontalSliderThumb);
+            toggle = Copy(toggle); verticalScrollbar = Copy(verticalScrollbar);
             if (customStyles != null)
             {
                 var c = new GUIStyle[customStyles.Length];
@@ -138,8 +122,6 @@ namespace UnityEngine
             skin.textField = Default("textfield", new Color(0.8f, 0.8f, 0.8f));
             skin.toggle = Default("toggle", new Color(0.9f, 0.9f, 0.9f));
             skin.verticalScrollbar = Default("verticalscrollbar", Color.white);
-            skin.horizontalSlider = Default("horizontalslider", Color.white);
-            skin.horizontalSliderThumb = Default("horizontalsliderthumb", Color.white);
             skin.hideFlags = HideFlags.HideAndDontSave;
             return skin;
         }
@@ -147,7 +129,7 @@ namespace UnityEngine
         static GUIStyle Default(string styleName, Color text)
         {
             var s = new GUIStyle { name = styleName, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4), border = new RectOffset(2, 2, 2, 2) };
-            foreach (var st in new[] { s.normal, s.hover, s.active, s.focused, s.onNormal, s.onHover, s.onActive, s.onFocused })
+            foreach (var st in new[] { s.normal, s.hover, s.active, s.focused, s.onNormal })
             {
                 var tex = new Texture2D(1, 1) { name = styleName + " background", hideFlags = HideFlags.HideAndDontSave };
                 tex.SetPixel(0, 0, new Color(0.2f, 0.2f, 0.2f, 0.9f));
@@ -168,32 +150,20 @@ namespace UnityEngine
         public static GUISkin skin { get => s_skin ? s_skin : DefaultSkin; set => s_skin = value; }
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool changed { get; set; }
         public static int depth { get; set; }
 
         public static void Label(Rect position, string text) => GuiRecorder.Record("label", text, null, null, null);
         public static void Label(Rect position, string text, GUIStyle style) => GuiRecorder.Record("label", text, null, null, null);
-        public static void Label(Rect position, GUIContent content) => GuiRecorder.Record("label", content);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Record("label", content);
         public static void Box(Rect position, string text) => GuiRecorder.Record("box", text, null, null, null);
-        public static void Box(Rect position, string text, GUIStyle style) => GuiRecorder.Record("box", text, null, null, null);
         public static void Box(Rect position, GUIContent content) => GuiRecorder.Record("box", content);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Record("box", content);
         public static bool Button(Rect position, string text) => GuiRecorder.Button(text, null, null);
         public static bool Button(Rect position, string text, GUIStyle style) => GuiRecorder.Button(text, null, null);
-        public static bool Button(Rect position, GUIContent content) => GuiRecorder.Button(content);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Button(content);
-        public static bool Toggle(Rect position, bool value, string text) => GuiRecorder.Toggle(value, text);
-        public static string TextField(Rect position, string text) => GuiRecorder.TextField(text);
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => GuiRecorder.Slider(value, leftValue, rightValue);
-        public static void DrawTexture(Rect position, Texture image) => GuiRecorder.Record("image", null, null, image, null);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => GuiRecorder.Record("image", null, null, image, null);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => GuiRecorder.Record("image", null, null, image, null);
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
-            => Window(id, clientRect, func, text, skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
         {
             GuiRecorder.Record("window", text, null, null, null);
@@ -205,41 +175,30 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
-        public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("minWidth", minWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("minHeight", minHeight);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("maxWidth", maxWidth);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("maxHeight", maxHeight);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandHeight", expand);
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
+        public static GUILayoutOption Height(float height) => new GUILayoutOption();
+        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption();
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
 
         public static void Label(string text, params GUILayoutOption[] options) => GuiRecorder.Record("label", text, null, null, null);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("label", text, null, null, null);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("label", content);
-        public static void Box(string text, params GUILayoutOption[] options) => GuiRecorder.Record("box", text, null, null, null);
         public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("box", text, null, null, null);
-        public static bool Button(string text, params GUILayoutOption[] options) => GuiRecorder.Button(text, null, null);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Button(text, null, null);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GuiRecorder.Button(content);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Button(content);
         public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Button(null, null, image);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GuiRecorder.Toggle(value, text);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Toggle(value, text);
         public static string TextField(string text, params GUILayoutOption[] options) => GuiRecorder.TextField(text);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options)
         {
             string r = GuiRecorder.TextField(text);
             return r != null && maxLength > 0 && r.Length > maxLength ? r.Substring(0, maxLength) : r;
         }
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.TextField(text);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
             => GuiRecorder.Slider(value, leftValue, rightValue);
 
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
@@ -261,7 +220,5 @@ namespace UnityEngine
             s_nextY += height;
             return r;
         }
-        public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight, params GUILayoutOption[] options)
-            => GetRect(maxWidth, maxHeight, options);
     }
 }

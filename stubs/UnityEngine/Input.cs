@@ -8,12 +8,8 @@ namespace UnityEngine
     {
         internal static readonly Stopwatch Clock = Stopwatch.StartNew();
         public static float unscaledTime { get; internal set; }
-        public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
-        public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
     }
 
     public static class Screen
@@ -26,12 +22,7 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => InputState.IsHeld(key.ToString());
         public static bool GetKeyDown(KeyCode key) => InputState.IsDown(key.ToString());
-        public static bool GetKeyUp(KeyCode key) => InputState.IsUp(key.ToString());
-        public static bool GetMouseButton(int button) => InputState.IsHeld("Mouse" + button);
-        public static bool GetMouseButtonDown(int button) => InputState.IsDown("Mouse" + button);
         public static float GetAxis(string axisName) => InputState.IsHeld(axisName) ? 1f : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static Vector3 mousePosition => new Vector3(-1000f, -1000f, 0f);
     }
 
     public sealed class Event

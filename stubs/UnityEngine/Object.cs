@@ -11,7 +11,6 @@ namespace UnityEngine
         internal static readonly object ue_lock = new object();
         static int s_nextId;
         static readonly SortedDictionary<int, Object> s_live = new SortedDictionary<int, Object>();
-        static readonly List<KeyValuePair<float, Object>> s_delayed = new List<KeyValuePair<float, Object>>();
 
         int ue_id;
         string ue_name = "";
@@ -52,35 +51,18 @@ namespace UnityEngine
 
         // ---- Destroy ----
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t)
-        {
-            if (t <= 0f) { DestroyImmediate(obj); return; }
-            if ((object)obj != null) lock (ue_lock) s_delayed.Add(new KeyValuePair<float, Object>(Time.time + t, obj));
-        }
         public static void DestroyImmediate(Object obj)
         {
             if ((object)obj == null || obj.ue_destroyed || obj.ue_dying) return;
             obj.ue_dying = true;
             obj.DestroyNow();
         }
-        public static void DontDestroyOnLoad(Object target) { }
 
         internal virtual void DestroyNow() => MarkDestroyed();
         internal void MarkDestroyed()
         {
             ue_destroyed = true;
             lock (ue_lock) s_live.Remove(ue_id);
-        }
-
-        internal static void RunDelayedDestroys(float now)
-        {
-            List<Object> due = null;
-            lock (ue_lock)
-            {
-                for (int i = s_delayed.Count - 1; i >= 0; i--)
-                    if (s_delayed[i].Key <= now) { (due ??= new List<Object>()).Add(s_delayed[i].Value); s_delayed.RemoveAt(i); }
-            }
-            if (due != null) foreach (var o in due) DestroyImmediate(o);
         }
 
         // ---- Find ----
@@ -99,7 +81,6 @@ namespace UnityEngine
 
         // ---- Instantiate ----
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
             => (T)Clone(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -205,10 +186,7 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-    }
+    public class ScriptableObject : Object { }
 
     public sealed class GameObject : Object
     {
@@ -216,7 +194,6 @@ namespace UnityEngine
         internal bool ue_activeSelf = true;
         Transform ue_transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -225,8 +202,6 @@ namespace UnityEngine
         }
 
         public Transform transform => ue_transform;
-        public GameObject gameObject => this;
-        public int layer { get; set; }
         public bool activeSelf => ue_activeSelf;
         public bool activeInHierarchy
         {
@@ -267,25 +242,12 @@ namespace UnityEngine
             foreach (var c in ue_components) if (c is T t && !c.ue_destroyed) return t;
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in ue_components) if (type.IsInstanceOfType(c) && !c.ue_destroyed) return c;
-            return null;
-        }
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (var c in ue_components) if (c is T t && !c.ue_destroyed) list.Add(t);
-            return list.ToArray();
-        }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(this, includeInactive, list, true);
             return list.Count > 0 ? list[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -373,11 +335,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => ue_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => ue_gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => ue_gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => ue_gameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => ue_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => ue_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ue_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => ue_gameObject.GetComponentInParent<T>();
 
@@ -398,7 +355,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && ue_gameObject != null && ue_gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -14,9 +14,6 @@ namespace UnityEngine
             { "Default_small", 16 }, { "piece_nonsolid", 17 }, { "character_net", 18 }, { "vehicle", 28 },
         };
 
-        public int value { get; set; }
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
 
         public static int NameToLayer(string layerName) => layerName != null && s_layers.TryGetValue(layerName, out var l) ? l : -1;
         public static int GetMask(params string[] layerNames)
@@ -30,18 +27,10 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; set; }
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo)
-            => Raycast(origin, direction, out hitInfo, float.PositiveInfinity, -1);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-            => Raycast(origin, direction, out hitInfo, maxDistance, -1);
 
         // layerMask is ignored: every enabled SphereCollider on an active GameObject is tested.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
@@ -65,8 +54,7 @@ namespace UnityEngine
                 float dist = -b - (float)Math.Sqrt(disc);
                 if (dist < 0f || dist > maxDistance || dist >= best) continue;
                 best = dist;
-                var p = origin + dir * dist;
-                hitInfo = new RaycastHit { collider = s, point = p, normal = (p - c).normalized, distance = dist };
+                hitInfo = new RaycastHit { collider = s };
             }
             return best < float.PositiveInfinity;
         }

@@ -17,10 +17,8 @@ namespace UnityEngine.StandIn
             float dt = (float)(s_lastFrame < 0 ? now : now - s_lastFrame);
             s_lastFrame = now;
             dt = Math.Max(0f, Math.Min(dt, 0.1f));
-            Time.unscaledTime = Time.time = (float)now;
-            Time.deltaTime = Time.unscaledDeltaTime = Time.fixedDeltaTime = dt;
-            Time.frameCount++;
-            Object.RunDelayedDestroys(Time.time);
+            Time.unscaledTime = (float)now;
+            Time.deltaTime = Time.fixedDeltaTime = dt;
             Phase("Update");
             Phase("FixedUpdate");
             Phase("LateUpdate");
@@ -43,29 +41,26 @@ namespace UnityEngine.StandIn
         static readonly object s_lock = new object();
         static readonly Dictionary<string, int> s_held = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         static readonly HashSet<string> s_down = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        static readonly HashSet<string> s_up = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public static void Press(string name) => Hold(name, 1);
         public static void Hold(string name, int frames)
         {
             if (string.IsNullOrEmpty(name) || frames < 1) return;
-            lock (s_lock) { s_held[name] = frames; s_down.Add(name); s_up.Remove(name); }
+            lock (s_lock) { s_held[name] = frames; s_down.Add(name); }
         }
         public static bool IsHeld(string name) { lock (s_lock) return name != null && s_held.ContainsKey(name); }
         public static bool IsDown(string name) { lock (s_lock) return name != null && s_down.Contains(name); }
-        internal static bool IsUp(string name) { lock (s_lock) return name != null && s_up.Contains(name); }
 
         public static void EndFrame()
         {
             lock (s_lock)
             {
-                s_up.Clear();
                 s_down.Clear();
                 foreach (var key in s_held.Keys.ToArray())
                 {
                     int left = s_held[key] - 1;
                     if (left > 0) s_held[key] = left;
-                    else { s_held.Remove(key); s_up.Add(key); }
+                    else s_held.Remove(key);
                 }
             }
         }
