@@ -546,7 +546,6 @@ public class GameCamera : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
     public Sprite m_icon;
 }
 

@@ -183,8 +183,6 @@ public class ZRpc
     public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, pkg) => f(rpc);
     public void Register<T>(string name, Action<ZRpc, T> f) =>
         m_functions[name] = (rpc, pkg) => f(rpc, (T)ZPackage.ReadArg(pkg, typeof(T)));
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) =>
-        m_functions[name] = (rpc, pkg) => f(rpc, (T)ZPackage.ReadArg(pkg, typeof(T)), (U)ZPackage.ReadArg(pkg, typeof(U)));
 
     public void Invoke(string method, params object[] args)
     {

@@ -297,7 +297,7 @@ static class Content
         GameObject go = NewPrefab(name);
         go.AddComponent<SphereCollider>().radius = 1f;
         Piece piece = go.AddComponent<Piece>();
-        piece.m_name = name; piece.m_icon = Blank("piece_" + name);
+        piece.m_icon = Blank("piece_" + name);
         if (station) go.AddComponent<CraftingStation>();
         return go;
     }

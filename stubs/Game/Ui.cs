@@ -67,8 +67,7 @@ public static class ZInput
 public static class ZCursor
 {
     public static CursorLockMode LockState { get; set; }
-    internal static bool Visible;
-    public static void Show() { Visible = true; }
+    public static void Show() { }
 }
 
 public class Localization
@@ -79,12 +78,12 @@ public class Localization
 
 public class Talker
 {
-    public enum Type { Whisper, Normal, Shout, Ping }
+    public enum Type { Normal = 1 }
 }
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
@@ -139,7 +138,7 @@ public class BuildUi : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum MapMode { None, Small, Large }
+    public enum MapMode { Small = 1, Large }
     public static Minimap instance;
     internal MapMode m_mode = MapMode.Small;
     void Awake() { instance = this; }
@@ -233,12 +232,11 @@ public class TextInput : MonoBehaviour
 public class TextViewer : MonoBehaviour
 {
     public static TextViewer instance;
-    internal string m_shown;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowText(string topic, string text) { m_shown = topic; }
+    public void ShowText(string topic, string text) { }
 }
 
 public class EnemyHud : MonoBehaviour
@@ -271,19 +269,17 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
         public int Length => Args.Length;
     }
 
     public class ConsoleCommand
     {
-        public readonly string Command, Description;
         readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command; Description = description; m_action = action;
+            m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }
 
@@ -302,7 +298,7 @@ public class Terminal : MonoBehaviour
         if (words.Length == 0) return;
         AddString("> " + text);
         if (!commands.TryGetValue(words[0].ToLowerInvariant(), out ConsoleCommand command)) { AddString("Unknown command " + words[0]); return; }
-        try { command.Run(new ConsoleEventArgs { Args = words, FullLine = text, Context = this }); }
+        try { command.Run(new ConsoleEventArgs { Args = words, Context = this }); }
         catch (Exception e) { AddString("Command failed: " + e.Message); }
     }
 
@@ -438,7 +434,7 @@ public class ZoneSystem : MonoBehaviour
     }
 }
 
-public enum WorldModifiers { Default, Combat, DeathPenalty, Resources, Raids, Portals }
+public enum WorldModifiers { Combat = 1, DeathPenalty, Resources, Raids, Portals }
 public enum WorldModifierOption { Default, None, Less, MuchLess, More, MuchMore, Most, Casual, VeryEasy, Easy, Hard, VeryHard, Hardcore, Any, NoBossPortals, NoPortals }
 
 public class KeyUI : MonoBehaviour { }
@@ -456,9 +452,8 @@ public class KeySlider : KeyUI
     public WorldModifiers m_modifier;
     public List<SliderSetting> m_settings = new List<SliderSetting>();
     public int m_defaultIndex;
-    internal int m_index;
 
-    void Awake() { m_index = m_defaultIndex; }
+    void Awake() { }
 }
 
 // The world-modifier page of the game's server options; its sliders are built when it loads.

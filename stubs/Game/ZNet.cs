@@ -19,7 +19,7 @@ public class World
 
 public class ZNet : MonoBehaviour
 {
-    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull, ErrorKicked }
+    public enum ConnectionStatus { None, Connected = 2, ErrorVersion, ErrorDisconnected, ErrorBanned = 8, ErrorKicked = 10 }
 
     public struct PlayerInfo
     {
