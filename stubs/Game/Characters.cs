@@ -517,6 +517,7 @@ public class Tameable : MonoBehaviour
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
+    float m_distance = 3f;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 
@@ -526,15 +527,16 @@ public class GameCamera : MonoBehaviour
         UpdateMouseCapture();
     }
 
-    // Follows the local player from behind and above, looking slightly down.
+    // Follows the local player from behind and above, looking slightly down; the wheel zooms.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdateCamera(float dt)
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
+        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel(), 1f, 8f);
         Quaternion look = Quaternion.Euler(20f, player.m_lookYaw, 0f);
         transform.rotation = look;
-        transform.position = player.transform.position + Vector3.up * 2f - Quaternion.Euler(0f, player.m_lookYaw, 0f) * Vector3.forward * 3f;
+        transform.position = player.transform.position + Vector3.up * 2f - Quaternion.Euler(0f, player.m_lookYaw, 0f) * Vector3.forward * m_distance;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
