@@ -268,9 +268,9 @@ public class Player : Humanoid
         {
             if (ZInput.GetButtonDown("Use"))
             {
-                ItemDrop nearest = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-                    .Where(d => Vector3.Distance(d.transform.position, transform.position) < 2.5f)
-                    .OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).FirstOrDefault();
+                ZNetView nearest = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
+                    .Where(v => (v.GetComponent<ItemDrop>() != null || v.GetComponent<Interactable>() != null) && Vector3.Distance(v.transform.position, transform.position) < 2.5f)
+                    .OrderBy(v => Vector3.Distance(v.transform.position, transform.position)).FirstOrDefault();
                 Interact(nearest != null ? nearest.gameObject : null, false, false);
             }
             for (int i = 1; i <= 8; i++) if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
@@ -311,7 +311,13 @@ public class Player : Humanoid
     public bool Interact(GameObject go, bool hold, bool alt)
     {
         m_interacts++;
-        return go != null && Pickup(go);
+        Interactable target = go != null ? go.GetComponent<Interactable>() : null;
+        if (target == null) return go != null && Pickup(go);
+        // A trader opens the store, a sign the text input, a runestone the text viewer.
+        if (target.m_kind == Interactable.Kind.Trader) StoreGui.instance.Show();
+        else if (target.m_kind == Interactable.Kind.Sign) TextInput.instance.Show("Sign", "", 50);
+        else TextViewer.instance.ShowText("Runestone", "Here lies a stand-in.");
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -544,6 +550,13 @@ public class GameCamera : MonoBehaviour
     {
         ZCursor.LockState = Menu.IsVisible() || InventoryGui.IsVisible() ? CursorLockMode.None : CursorLockMode.Locked;
     }
+}
+
+// Something in the world the player interacts with by pressing Use next to it.
+public class Interactable : MonoBehaviour
+{
+    public enum Kind { Trader, Sign, RuneStone }
+    public Kind m_kind;
 }
 
 public class Piece : MonoBehaviour

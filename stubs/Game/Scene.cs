@@ -174,6 +174,13 @@ static class Content
         dummy.AddComponent<Character>().m_health = 1000f;
         s_prefabs.Add(dummy);
         foreach (var item in Items) s_prefabs.Add(ItemPrefab(item.Item1, item.Item2, item.Item3, item.Item4, item.Item5));
+        foreach (var (name, kind) in new[] { ("Haldor", Interactable.Kind.Trader), ("sign", Interactable.Kind.Sign), ("Runestone", Interactable.Kind.RuneStone) })
+        {
+            GameObject go = NewPrefab(name);
+            go.AddComponent<SphereCollider>();
+            go.AddComponent<Interactable>().m_kind = kind;
+            s_prefabs.Add(go);
+        }
         // The atlas of UI sprites is loaded with the game's assets.
         var atlas = new Texture2D(64 * UiSpriteNames.Length, 64) { name = "UIAtlas" };
         Fill(atlas, new Color(0.5f, 0.5f, 0.5f, 1f));

@@ -232,11 +232,12 @@ public class TextInput : MonoBehaviour
 public class TextViewer : MonoBehaviour
 {
     public static TextViewer instance;
+    internal string m_shown = "";
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowText(string topic, string text) { }
+    public void ShowText(string topic, string text) { m_shown = topic; }
 }
 
 public class EnemyHud : MonoBehaviour

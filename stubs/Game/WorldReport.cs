@@ -51,7 +51,9 @@ namespace StandIn
             s.Append("gui: inventory=").Append(InventoryGui.IsVisible() ? "open" : "closed").Append(" weight=\"").Append(InventoryGui.instance?.m_weight.text)
                 .Append("\" map=").Append(Minimap.instance?.m_mode).Append(" menu=").Append(Menu.IsVisible() ? "open" : "closed")
                 .Append(" pieceselection=").Append(Hud.IsPieceSelectionVisible() ? "open" : "closed").Append(" buildmenu=").Append(BuildUi.instance?.m_opened)
-                .Append(" radial=").Append(Hud.InRadial() ? "open" : "closed").Append(" cursor=").Append(ZCursor.LockState).Append('\n');
+                .Append(" radial=").Append(Hud.InRadial() ? "open" : "closed")
+                .Append(" store=").Append(StoreGui.IsVisible() ? "open" : "closed").Append(" textinput=").Append(TextInput.IsVisible() ? "open" : "closed")
+                .Append(" textviewer=\"").Append(TextViewer.instance?.m_shown).Append('"').Append(" cursor=").Append(ZCursor.LockState).Append('\n');
             var publicPlayers = new List<ZNet.PlayerInfo>();
             net.GetOtherPublicPlayers(publicPlayers);
             s.Append("map public players: ").Append(string.Join(", ", publicPlayers.Select(i => i.m_name + P(i.m_position)))).Append('\n');
