@@ -8,9 +8,6 @@ namespace AdminManager.Tests
 {
     public class ClientGateTests
     {
-        static object Rule(string name, params object[] args) =>
-            typeof(Plugin).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-
         // The host's world lists the player once its character's data has arrived.
         internal static bool SeesPlayer(GameProcess host, string name)
         {
@@ -95,41 +92,41 @@ namespace AdminManager.Tests
         public void BuildRules()
         {
             string a = new string('a', 64), upper = new string('A', 64), b = new string('b', 64);
-            Assert.True((bool)Rule("ValidBuildFingerprint", a));
-            Assert.True((bool)Rule("ValidBuildFingerprint", "0123456789abcdefABCDEF" + new string('0', 42)));
+            Assert.True((bool)GameProcess.Rule("ValidBuildFingerprint", a));
+            Assert.True((bool)GameProcess.Rule("ValidBuildFingerprint", "0123456789abcdefABCDEF" + new string('0', 42)));
             foreach (string bad in new[] { null, "", new string('a', 63), new string('a', 65), new string('g', 64), new string(' ', 64) })
-                Assert.False((bool)Rule("ValidBuildFingerprint", bad));
+                Assert.False((bool)GameProcess.Rule("ValidBuildFingerprint", bad));
 
-            Assert.True((bool)Rule("MatchingClientBuild", "1.0.2", a, "1.0.2", upper));
-            Assert.False((bool)Rule("MatchingClientBuild", "1.0.2", a, "1.0.2", b));
-            Assert.False((bool)Rule("MatchingClientBuild", "1.0.2", a, "1.0.3", a));
-            Assert.False((bool)Rule("MatchingClientBuild", "1.0.2", a, "1.0.2 ", a));
-            Assert.False((bool)Rule("MatchingClientBuild", "", a, "", a));
-            Assert.False((bool)Rule("MatchingClientBuild", null, a, null, a));
-            Assert.False((bool)Rule("MatchingClientBuild", "1.0.2", null, "1.0.2", null));
-            Assert.False((bool)Rule("MatchingClientBuild", "1.0.2", "abc", "1.0.2", "abc"));
+            Assert.True((bool)GameProcess.Rule("MatchingClientBuild", "1.0.2", a, "1.0.2", upper));
+            Assert.False((bool)GameProcess.Rule("MatchingClientBuild", "1.0.2", a, "1.0.2", b));
+            Assert.False((bool)GameProcess.Rule("MatchingClientBuild", "1.0.2", a, "1.0.3", a));
+            Assert.False((bool)GameProcess.Rule("MatchingClientBuild", "1.0.2", a, "1.0.2 ", a));
+            Assert.False((bool)GameProcess.Rule("MatchingClientBuild", "", a, "", a));
+            Assert.False((bool)GameProcess.Rule("MatchingClientBuild", null, a, null, a));
+            Assert.False((bool)GameProcess.Rule("MatchingClientBuild", "1.0.2", null, "1.0.2", null));
+            Assert.False((bool)GameProcess.Rule("MatchingClientBuild", "1.0.2", "abc", "1.0.2", "abc"));
         }
 
         [Fact]
         public void HandshakeNonceAndAdmissionRules()
         {
             string nonce = Guid.NewGuid().ToString("N");
-            Assert.True((bool)Rule("ValidHandshakeNonce", nonce));
-            Assert.True((bool)Rule("ValidHandshakeNonce", nonce.ToUpperInvariant()));
+            Assert.True((bool)GameProcess.Rule("ValidHandshakeNonce", nonce));
+            Assert.True((bool)GameProcess.Rule("ValidHandshakeNonce", nonce.ToUpperInvariant()));
             foreach (string bad in new[] { null, "", Guid.NewGuid().ToString("D"), nonce.Substring(1), nonce + "0", "z" + nonce.Substring(1) })
-                Assert.False((bool)Rule("ValidHandshakeNonce", bad));
-            Assert.True((bool)Rule("MatchesHandshakeNonce", nonce, nonce));
-            Assert.False((bool)Rule("MatchesHandshakeNonce", nonce, nonce.ToUpperInvariant()));
-            Assert.False((bool)Rule("MatchesHandshakeNonce", nonce, Guid.NewGuid().ToString("N")));
-            Assert.False((bool)Rule("MatchesHandshakeNonce", "x", "x"));
-            Assert.False((bool)Rule("MatchesHandshakeNonce", null, null));
+                Assert.False((bool)GameProcess.Rule("ValidHandshakeNonce", bad));
+            Assert.True((bool)GameProcess.Rule("MatchesHandshakeNonce", nonce, nonce));
+            Assert.False((bool)GameProcess.Rule("MatchesHandshakeNonce", nonce, nonce.ToUpperInvariant()));
+            Assert.False((bool)GameProcess.Rule("MatchesHandshakeNonce", nonce, Guid.NewGuid().ToString("N")));
+            Assert.False((bool)GameProcess.Rule("MatchesHandshakeNonce", "x", "x"));
+            Assert.False((bool)GameProcess.Rule("MatchesHandshakeNonce", null, null));
 
             // (required, verified, rejected): a rejection always wins; not required admits unverified.
-            Assert.True((bool)Rule("ClientAdmissionAllowed", true, true, false));
-            Assert.True((bool)Rule("ClientAdmissionAllowed", false, false, false));
-            Assert.False((bool)Rule("ClientAdmissionAllowed", true, false, false));
-            Assert.False((bool)Rule("ClientAdmissionAllowed", true, true, true));
-            Assert.False((bool)Rule("ClientAdmissionAllowed", false, false, true));
+            Assert.True((bool)GameProcess.Rule("ClientAdmissionAllowed", true, true, false));
+            Assert.True((bool)GameProcess.Rule("ClientAdmissionAllowed", false, false, false));
+            Assert.False((bool)GameProcess.Rule("ClientAdmissionAllowed", true, false, false));
+            Assert.False((bool)GameProcess.Rule("ClientAdmissionAllowed", true, true, true));
+            Assert.False((bool)GameProcess.Rule("ClientAdmissionAllowed", false, false, true));
         }
     }
 }

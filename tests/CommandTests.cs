@@ -12,9 +12,6 @@ namespace AdminManager.Tests
     // The Commands tab's world and self actions (issue 6).
     public class CommandTests
     {
-        static object Call(string name, params object[] args) =>
-            typeof(Plugin).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-
         // Host Alice and client Bob.
         static (GameProcess, GameProcess) Start(string root = null)
         {
@@ -50,11 +47,7 @@ namespace AdminManager.Tests
             client.WaitFor("click: no such control " + card, mark);
         }
 
-        static string Poll(Func<string> read, string text)
-        {
-            for (int i = 0; i < 80; i++) { string s = read(); if (s != null && s.Contains(text)) return s; Thread.Sleep(500); }
-            throw new TimeoutException("never saw " + text + " in:\n" + read());
-        }
+        static string Poll(Func<string> read, string text) => GameProcess.Until(read, s => s.Contains(text));
 
         static int Index(string screen, string part) =>
             int.Parse(Regex.Match(screen, @"\[(\d+)\][^\n]*" + Regex.Escape(part)).Groups[1].Value);
@@ -209,38 +202,38 @@ namespace AdminManager.Tests
         [Fact]
         public void AreaRadiusAndSkipTimeBounds()
         {
-            foreach (float ok in new[] { 5f, 30f, 100f }) Assert.True((bool)Call("ValidRadius", ok));
-            foreach (float bad in new[] { 4.9f, 100.1f, 0f, float.NaN, float.PositiveInfinity }) Assert.False((bool)Call("ValidRadius", bad));
+            foreach (float ok in new[] { 5f, 30f, 100f }) Assert.True((bool)GameProcess.Rule("ValidRadius", ok));
+            foreach (float bad in new[] { 4.9f, 100.1f, 0f, float.NaN, float.PositiveInfinity }) Assert.False((bool)GameProcess.Rule("ValidRadius", bad));
 
-            foreach (string ok in new[] { "skiptime 0", "skiptime 1200", "stopevent", "sleep" }) Assert.True((bool)Call("IsSupportedServerCommand", ok));
+            foreach (string ok in new[] { "skiptime 0", "skiptime 1200", "stopevent", "sleep" }) Assert.True((bool)GameProcess.Rule("IsSupportedServerCommand", ok));
             foreach (string bad in new[] { "skiptime 1201", "skiptime -5", "skiptime +5", "skiptime ", "skiptime 1 2", "event army", null })
-                Assert.False((bool)Call("IsSupportedServerCommand", bad));
-            Assert.Equal("time", Call("PermFor", "skiptime 600"));
-            Assert.Equal("stopevent", Call("PermFor", "stopevent"));
+                Assert.False((bool)GameProcess.Rule("IsSupportedServerCommand", bad));
+            Assert.Equal("time", GameProcess.Rule("PermFor", "skiptime 600"));
+            Assert.Equal("stopevent", GameProcess.Rule("PermFor", "stopevent"));
         }
 
         [Fact]
         public void CarryCapBoundsAndLosingThePermission()
         {
-            foreach (float ok in new[] { 300f, 1000f, 100000f }) Assert.True((bool)Call("ValidCarryCapacity", ok));
-            foreach (float bad in new[] { 299f, 250f, 100001f, 300.5f, float.NaN }) Assert.False((bool)Call("ValidCarryCapacity", bad));
+            foreach (float ok in new[] { 300f, 1000f, 100000f }) Assert.True((bool)GameProcess.Rule("ValidCarryCapacity", ok));
+            foreach (float bad in new[] { 299f, 250f, 100001f, 300.5f, float.NaN }) Assert.False((bool)GameProcess.Rule("ValidCarryCapacity", bad));
             // A non-admin without the permission may only switch off or reset.
-            Assert.False((bool)Call("ResourceChangeAllowed", "carryweight", true, 250f, true, true, true, true));
-            Assert.False((bool)Call("ResourceChangeAllowed", "unlimitedweight", true, 0f, false, true, false, true));
-            Assert.True((bool)Call("ResourceChangeAllowed", "unlimitedweight", false, 0f, false, false, false, false));
-            Assert.True((bool)Call("ResourceChangeAllowed", "normalweight", false, 0f, false, false, false, false));
-            Assert.Equal(300f, (float)Call("CalculateCarryWeight", 300f, 1, 250f));
-            Assert.Equal(float.PositiveInfinity, (float)Call("CalculateCarryWeight", 300f, 2, 0f));
+            Assert.False((bool)GameProcess.Rule("ResourceChangeAllowed", "carryweight", true, 250f, true, true, true, true));
+            Assert.False((bool)GameProcess.Rule("ResourceChangeAllowed", "unlimitedweight", true, 0f, false, true, false, true));
+            Assert.True((bool)GameProcess.Rule("ResourceChangeAllowed", "unlimitedweight", false, 0f, false, false, false, false));
+            Assert.True((bool)GameProcess.Rule("ResourceChangeAllowed", "normalweight", false, 0f, false, false, false, false));
+            Assert.Equal(300f, (float)GameProcess.Rule("CalculateCarryWeight", 300f, 1, 250f));
+            Assert.Equal(float.PositiveInfinity, (float)GameProcess.Rule("CalculateCarryWeight", 300f, 2, 0f));
 
             Type type = typeof(Plugin).GetNestedType("ResourceState", BindingFlags.NonPublic);
             object state = Activator.CreateInstance(type);
             type.GetField("CarryMode").SetValue(state, 2);
             type.GetField("UnlimitedStamina").SetValue(state, true);
-            Assert.False((bool)Call("ConstrainResources", state, true, false, false, false));
-            Assert.True((bool)Call("ConstrainResources", state, false, true, false, true));
+            Assert.False((bool)GameProcess.Rule("ConstrainResources", state, true, false, false, false));
+            Assert.True((bool)GameProcess.Rule("ConstrainResources", state, false, true, false, true));
             Assert.Equal(0, type.GetField("CarryMode").GetValue(state));
             Assert.True((bool)type.GetField("UnlimitedStamina").GetValue(state));
-            Assert.True((bool)Call("ConstrainResources", state, false, true, true, false));
+            Assert.True((bool)GameProcess.Rule("ConstrainResources", state, false, true, true, false));
             Assert.False((bool)type.GetField("UnlimitedStamina").GetValue(state));
         }
     }

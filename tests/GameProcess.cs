@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 
 namespace AdminManager.Tests
@@ -50,6 +51,27 @@ namespace AdminManager.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        // A private static rule of the plug-in, called by reflection; its own exception is rethrown.
+        public static object Rule(string name, params object[] args)
+        {
+            try { return typeof(Plugin).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        // Reads until what is read satisfies ok: other instances learn of a change a moment later.
+        public static string Until(Func<string> read, Func<string, bool> ok, int timeoutMs = 40000)
+        {
+            var clock = Stopwatch.StartNew();
+            string text = read() ?? "";
+            while (!ok(text))
+            {
+                if (clock.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("never matched:\n" + text);
+                Thread.Sleep(300);
+                text = read() ?? "";
+            }
+            return text;
         }
 
         public string Output { get { lock (m_lines) return string.Join("\n", m_lines); } }

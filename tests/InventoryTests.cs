@@ -11,14 +11,11 @@ namespace AdminManager.Tests
 {
     public class InventoryTests
     {
-        static int s_port = 27500;
-        static readonly Type P = typeof(AdminManager.Plugin);
-        static object Call(string name, params object[] args) => P.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
         [Fact]
         public void PreviewIsRelayedFromTheOwningClient()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             bob.Send("give Wood 10", "give HelmetLeather 1");
@@ -36,7 +33,7 @@ namespace AdminManager.Tests
         [Fact]
         public void TakeMovesItemsToTheAdminAndDeleteRemovesThem()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             bob.Send("give Wood 10", "give Stone 5", "give HelmetLeather 1");
@@ -88,7 +85,7 @@ namespace AdminManager.Tests
         [Fact]
         public void ParseInventoryRefusesMalformedSnapshots()
         {
-            object Parse(params string[] lines) => Call("ParseInventory", string.Join("\n", lines));
+            object Parse(params string[] lines) => GameProcess.Rule("ParseInventory", string.Join("\n", lines));
             Assert.NotNull(Parse("8|4", Row("Wood", 10, 7, 3, Token(1)), Row("Stone", 5, 0, 0)));
             // Grid bounds.
             Assert.Null(Parse("8|4", Row("Wood", 1, 8, 0)));
@@ -117,39 +114,39 @@ namespace AdminManager.Tests
         [Fact]
         public void ValidItemAmountIsOneToTheStack()
         {
-            Assert.True((bool)Call("ValidItemAmount", 1, 10));
-            Assert.True((bool)Call("ValidItemAmount", 10, 10));
-            Assert.False((bool)Call("ValidItemAmount", 0, 10));
-            Assert.False((bool)Call("ValidItemAmount", -1, 10));
-            Assert.False((bool)Call("ValidItemAmount", 11, 10));
+            Assert.True((bool)GameProcess.Rule("ValidItemAmount", 1, 10));
+            Assert.True((bool)GameProcess.Rule("ValidItemAmount", 10, 10));
+            Assert.False((bool)GameProcess.Rule("ValidItemAmount", 0, 10));
+            Assert.False((bool)GameProcess.Rule("ValidItemAmount", -1, 10));
+            Assert.False((bool)GameProcess.Rule("ValidItemAmount", 11, 10));
         }
 
         [Fact]
         public void StaleTokensAreRefused()
         {
-            Type tokenType = P.GetNestedType("ItemToken", BindingFlags.NonPublic);
+            Type tokenType = typeof(Plugin).GetNestedType("ItemToken", BindingFlags.NonPublic);
             var character = new ZDOID(7L, 1u);
             object token = Activator.CreateInstance(tokenType);
             tokenType.GetField("Character").SetValue(token, character);
             tokenType.GetField("Expires").SetValue(token, 60f);
-            Assert.True((bool)Call("ValidTokenContext", token, character, 60f));
-            Assert.False((bool)Call("ValidTokenContext", token, character, 60.5f));
-            Assert.False((bool)Call("ValidTokenContext", token, new ZDOID(8L, 1u), 1f));
-            Assert.False((bool)Call("ValidTokenContext", null, character, 1f));
+            Assert.True((bool)GameProcess.Rule("ValidTokenContext", token, character, 60f));
+            Assert.False((bool)GameProcess.Rule("ValidTokenContext", token, character, 60.5f));
+            Assert.False((bool)GameProcess.Rule("ValidTokenContext", token, new ZDOID(8L, 1u), 1f));
+            Assert.False((bool)GameProcess.Rule("ValidTokenContext", null, character, 1f));
 
             // The fingerprint taken at preview time no longer matches once the stack changes.
             var inventory = new Inventory(8, 4);
             var item = new ItemDrop.ItemData { m_stack = 10, m_shared = new ItemDrop.ItemData.SharedData { m_name = "Wood", m_maxStackSize = 50 } };
             inventory.GetAllItems().Add(item);
-            string fingerprint = (string)Call("ItemFingerprint", item);
+            string fingerprint = (string)GameProcess.Rule("ItemFingerprint", item);
             tokenType.GetField("Inventory").SetValue(token, inventory);
             tokenType.GetField("Item").SetValue(token, item);
             tokenType.GetField("Fingerprint").SetValue(token, fingerprint);
-            Assert.True((bool)Call("TokenStillMatches", token, inventory, item, (string)Call("ItemFingerprint", item)));
+            Assert.True((bool)GameProcess.Rule("TokenStillMatches", token, inventory, item, (string)GameProcess.Rule("ItemFingerprint", item)));
             item.m_stack = 12;
-            Assert.False((bool)Call("TokenStillMatches", token, inventory, item, (string)Call("ItemFingerprint", item)));
+            Assert.False((bool)GameProcess.Rule("TokenStillMatches", token, inventory, item, (string)GameProcess.Rule("ItemFingerprint", item)));
             item.m_stack = 10;
-            Assert.False((bool)Call("TokenStillMatches", token, new Inventory(8, 4), item, fingerprint));
+            Assert.False((bool)GameProcess.Rule("TokenStillMatches", token, new Inventory(8, 4), item, fingerprint));
         }
     }
 }

@@ -11,20 +11,7 @@ namespace AdminManager.Tests
     public class InvisibilityTests
     {
         // Polls `world` until it satisfies ok: other instances learn of a change on the next broadcast.
-        internal static string Until(GameProcess p, Func<string, bool> ok)
-        {
-            string w = "";
-            for (int i = 0; i < 60; i++) { w = p.World(); if (ok(w)) return w; Thread.Sleep(500); }
-            throw new TimeoutException(p.Name + " world never matched:\n" + w);
-        }
-
-        // A free port from this class's share of 28000-28999.
-        internal static int Port(int from)
-        {
-            for (int port = from + Random.Shared.Next(400); ; port = from + Random.Shared.Next(400))
-                try { var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port); l.Start(); l.Stop(); return port; }
-                catch (System.Net.Sockets.SocketException) { }
-        }
+        internal static string Until(GameProcess p, Func<string, bool> ok) => GameProcess.Until(p.World, ok);
 
         internal static string Line(string world, string prefix) => world.Split('\n').FirstOrDefault(l => l.StartsWith(prefix)) ?? "";
 
@@ -34,7 +21,7 @@ namespace AdminManager.Tests
         [Fact]
         public void AdminTogglesInvisibilityFromConsoleAndCard()
         {
-            int port = Port(28100);
+            int port = GameProcess.FreePort();
             using var a = GameProcess.Host("Alice", port);
             a.WaitFor("Admin Manager RPC registered.");
             using var b = GameProcess.Join("Bob", port);

@@ -10,12 +10,6 @@ namespace AdminManager.Tests
     {
         static float X(string playerLine) => float.Parse(Regex.Match(playerLine, @"pos=\((-?[\d.]+),").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
 
-        static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 50; i++) { if (condition()) return true; System.Threading.Thread.Sleep(200); }
-            return false;
-        }
-
         static (GameProcess, GameProcess) HostAndClient(int port, string hostRoot = null)
         {
             var host = GameProcess.Host("Alice", port, hostRoot);
@@ -77,12 +71,12 @@ namespace AdminManager.Tests
                 client.Send("click God Mode");
                 client.Await("God enabled.");
                 Assert.Contains(" god=1 ", client.PlayerLine("Bob"));
-                Assert.True(Eventually(() => host.PlayerLine("Bob").Contains(" god=1 ")));
+                GameProcess.Until(() => host.PlayerLine("Bob"), l => l.Contains(" god=1 "));
                 host.Send("click + God");
                 host.Await("God revoked for every player.");
                 client.Await("perms=0/0");
                 Assert.Contains(" god=0 ", client.PlayerLine("Bob"));
-                Assert.True(Eventually(() => host.PlayerLine("Bob").Contains(" god=0 ")));
+                GameProcess.Until(() => host.PlayerLine("Bob"), l => l.Contains(" god=0 "));
             }
         }
 
@@ -108,7 +102,7 @@ namespace AdminManager.Tests
                     client.Await("Fly allowed for this player.");
                     client.Send("click Commands", "click Fly");
                     client.Await("Fly enabled.");
-                    Assert.True(Eventually(() => host.PlayerLine("Bob").Contains(" fly=1 ")));
+                    GameProcess.Until(() => host.PlayerLine("Bob"), l => l.Contains(" fly=1 "));
                 }
                 client.WaitFor("Disconnected from server");
             }

@@ -1,10 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -13,19 +10,6 @@ namespace AdminManager.Tests
 {
     public class PlayersTabTests
     {
-        static int s_port = 27100;
-
-        // A port from this suite's range that is free now.
-        internal static int Port(ref int next)
-        {
-            while (true)
-            {
-                int port = Interlocked.Increment(ref next);
-                try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); return port; }
-                catch (SocketException) { }
-            }
-        }
-
         internal static GameProcess Join(string name, int port, string extra = "")
         {
             var client = GameProcess.Join(name, port, extra: extra);
@@ -56,14 +40,7 @@ namespace AdminManager.Tests
         }
 
         // Polls a player's line in the world report until it matches.
-        internal static string Until(GameProcess game, string player, Func<string, bool> ok, int timeoutMs = 30000)
-        {
-            var clock = Stopwatch.StartNew();
-            string line = game.PlayerLine(player);
-            while (!ok(line ?? "") && clock.ElapsedMilliseconds < timeoutMs) { Thread.Sleep(300); line = game.PlayerLine(player); }
-            Assert.True(ok(line ?? ""), game.Name + ": " + line);
-            return line;
-        }
+        internal static string Until(GameProcess game, string player, Func<string, bool> ok) => GameProcess.Until(() => game.PlayerLine(player), ok);
 
         static void Near(float[] expected, float[] actual)
         {
@@ -73,7 +50,7 @@ namespace AdminManager.Tests
         [Fact]
         public void ListShowsPlayersAndBotsWithTheCharacterPreview()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             bob.Send("spawn Player 3");
@@ -92,7 +69,7 @@ namespace AdminManager.Tests
         [Fact]
         public void AbilitiesAndCommandsReachAnotherPlayer()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             bob.Send("give SwordIron 1", "spawn Greyling 1");
@@ -113,7 +90,7 @@ namespace AdminManager.Tests
         [Fact]
         public void TeleportToAndBringLandBesideTheOther()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             Open(host, "Bob");
@@ -131,7 +108,7 @@ namespace AdminManager.Tests
         [Fact]
         public void FreezeHoldsThePlayerOnItsOwnerUntilUnfreeze()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             Open(host, "Bob");
@@ -143,6 +120,8 @@ namespace AdminManager.Tests
             Assert.Equal(Pos(before), Pos(frozen));
             Assert.DoesNotContain(" yaw=0 ", frozen);
             Assert.Contains("attack=0", frozen);
+            host.Send("click Bring Player");
+            host.Await("Unfreeze the player before teleporting.");
             host.Send("click Unfreeze");
             host.Await("Player unfrozen.");
             Until(bob, "Bob", l => l.Contains("constraints=FreezeRotation"));
@@ -168,7 +147,7 @@ namespace AdminManager.Tests
         [Fact]
         public void OtherOnlinePlayersActOnAPlayerNotLoadedHere()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             bob.Send("give Wood 10", "goto 500 0");
@@ -193,7 +172,7 @@ namespace AdminManager.Tests
         [Fact]
         public void KillAndRespawnActOnTheTargetsClient()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             Open(host, "Bob");
@@ -216,27 +195,9 @@ namespace AdminManager.Tests
         }
 
         [Fact]
-        public void TeleportIsRefusedWhileFrozen()
-        {
-            int port = Port(ref s_port);
-            using var host = HostOnPlayers(port);
-            using var bob = Join("Bob", port);
-            Open(host, "Bob");
-            host.Send("click Freeze");
-            host.Await("Player frozen.");
-            host.Send("click Bring Player");
-            host.Await("Unfreeze the player before teleporting.");
-            host.Send("click Unfreeze");
-            host.Await("Player unfrozen.");
-            host.Send("click Bring Player");
-            host.Await("Bring player started.");
-            Until(bob, "Bob", l => l.Contains("teleports=1"));
-        }
-
-        [Fact]
         public void HostIsProtectedFromAModAdmin()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             using var host = HostOnPlayers(port);
             using var bob = Join("Bob", port);
             using var carol = Join("Carol", port);
@@ -267,7 +228,7 @@ namespace AdminManager.Tests
         [Fact]
         public void UnansweredTeleportAndInventoryRelayTimeOut()
         {
-            int port = Port(ref s_port);
+            int port = GameProcess.FreePort();
             // The host admits a client without the plug-in, which never answers.
             string root = Path.Combine(Path.GetTempPath(), "am-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));

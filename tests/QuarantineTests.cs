@@ -18,7 +18,7 @@ namespace AdminManager.Tests
         [Fact]
         public void QuarantinedPlayerIsAChickenThatWalksChatsAndLaysThreeEggs()
         {
-            int port = Port(28500);
+            int port = GameProcess.FreePort();
             using var a = GameProcess.Host("Alice", port);
             a.WaitFor("Admin Manager RPC registered.");
             var b = GameProcess.Join("Bob", port);
@@ -77,12 +77,6 @@ namespace AdminManager.Tests
             Until(a, x => Line(x, "player Bob ").Contains("chicken=shown"));
         }
 
-        static object Call(string name, params object[] args)
-        {
-            try { return typeof(Plugin).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-
         static ZPackage Snapshot(int revision, bool local, ZDOID[] characters, long[] profiles, bool trailing = false)
         {
             var p = new ZPackage();
@@ -97,13 +91,13 @@ namespace AdminManager.Tests
         public void QuarantineSnapshotIsReadWholeOrRejected()
         {
             ZDOID one = new ZDOID(3, 1), two = new ZDOID(3, 2);
-            object s = Call("ReadQuarantineSnapshot", Snapshot(4, true, new[] { one, two }, new[] { 11L, 12L }));
+            object s = GameProcess.Rule("ReadQuarantineSnapshot", Snapshot(4, true, new[] { one, two }, new[] { 11L, 12L }));
             Type t = s.GetType();
             Assert.Equal(4, t.GetField("Revision").GetValue(s));
             Assert.Equal(true, t.GetField("Local").GetValue(s));
             Assert.Equal(2, ((HashSet<ZDOID>)t.GetField("Characters").GetValue(s)).Count);
             Assert.Equal(new[] { 11L, 12L }, ((HashSet<long>)t.GetField("Profiles").GetValue(s)).OrderBy(x => x));
-            Call("ReadQuarantineSnapshot", Snapshot(0, false, new ZDOID[0], new long[0]));
+            GameProcess.Rule("ReadQuarantineSnapshot", Snapshot(0, false, new ZDOID[0], new long[0]));
 
             var bad = new[]
             {
@@ -116,20 +110,20 @@ namespace AdminManager.Tests
                 Snapshot(1, false, new[] { one }, new[] { 5L }, trailing: true),
                 new ZPackage(new byte[65537]),
             };
-            foreach (var p in bad) Assert.Throws<FormatException>(() => Call("ReadQuarantineSnapshot", p));
+            foreach (var p in bad) Assert.Throws<FormatException>(() => GameProcess.Rule("ReadQuarantineSnapshot", p));
         }
 
         [Fact]
         public void QuarantineAccountsFileRoundTripsAndRejectsBadEntries()
         {
-            string data = (string)Call("SerializeQuarantineAccounts", new[] { "b", "a", "b", "", " ", "x\ny" } as IEnumerable<string>);
+            string data = (string)GameProcess.Rule("SerializeQuarantineAccounts", new[] { "b", "a", "b", "", " ", "x\ny" } as IEnumerable<string>);
             Assert.Equal(B64("a") + "\n" + B64("b"), data);
-            Assert.Equal(new[] { "a", "b" }, ((HashSet<string>)Call("ParseQuarantineAccounts", data + "\n\n")).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Equal(new[] { "a", "b" }, ((HashSet<string>)GameProcess.Rule("ParseQuarantineAccounts", data + "\n\n")).OrderBy(x => x, StringComparer.Ordinal));
 
             string many = string.Join("\n", Enumerable.Range(0, 4096).Select(i => B64("acct" + i)));
-            Assert.Equal(4096, ((HashSet<string>)Call("ParseQuarantineAccounts", many)).Count);
+            Assert.Equal(4096, ((HashSet<string>)GameProcess.Rule("ParseQuarantineAccounts", many)).Count);
             foreach (string bad in new[] { many + "\n" + B64("acct0"), "not base64!", B64("a\tb"), B64(new string('a', 257)), new string('A', 2097153), null })
-                Assert.Throws<FormatException>(() => Call("ParseQuarantineAccounts", bad));
+                Assert.Throws<FormatException>(() => GameProcess.Rule("ParseQuarantineAccounts", bad));
         }
 
         [Fact]
@@ -137,34 +131,34 @@ namespace AdminManager.Tests
         {
             long window = TimeSpan.FromMinutes(10).Ticks, now = DateTime.UtcNow.Ticks;
             var times = new List<long>();
-            for (int i = 0; i < 3; i++) Assert.True((bool)Call("ReserveChickenEgg", times, now + i));
-            Assert.False((bool)Call("ReserveChickenEgg", times, now + 3));
+            for (int i = 0; i < 3; i++) Assert.True((bool)GameProcess.Rule("ReserveChickenEgg", times, now + i));
+            Assert.False((bool)GameProcess.Rule("ReserveChickenEgg", times, now + 3));
             // The oldest leaves the window exactly ten minutes later.
-            Assert.True((bool)Call("ReserveChickenEgg", times, now + window));
+            Assert.True((bool)GameProcess.Rule("ReserveChickenEgg", times, now + window));
             Assert.Equal(new[] { now + 1, now + 2, now + window }, times);
-            Assert.False((bool)Call("ReserveChickenEgg", new List<long>(), 0L));
-            Assert.False((bool)Call("ReserveChickenEgg", new List<long>(), DateTime.MaxValue.Ticks + 1));
+            Assert.False((bool)GameProcess.Rule("ReserveChickenEgg", new List<long>(), 0L));
+            Assert.False((bool)GameProcess.Rule("ReserveChickenEgg", new List<long>(), DateTime.MaxValue.Ticks + 1));
 
             var accounts = new Dictionary<string, List<long>> { ["b"] = new List<long> { now, now + 1 }, ["a"] = new List<long> { now - window }, ["c"] = new List<long> { now - 5 } };
-            string data = (string)Call("SerializeChickenEggTimes", accounts, now);
+            string data = (string)GameProcess.Rule("SerializeChickenEggTimes", accounts, now);
             Assert.Equal(B64("b") + "|" + now + "," + (now + 1) + "\n" + B64("c") + "|" + (now - 5), data);
-            var parsed = (Dictionary<string, List<long>>)Call("ParseChickenEggTimes", data + "\n" + B64("old") + "|" + (now - window), now);
+            var parsed = (Dictionary<string, List<long>>)GameProcess.Rule("ParseChickenEggTimes", data + "\n" + B64("old") + "|" + (now - window), now);
             Assert.Equal(new[] { now, now + 1 }, parsed["b"]);
             Assert.Empty(parsed["old"]);
-            Assert.Throws<FormatException>(() => Call("SerializeChickenEggTimes", new Dictionary<string, List<long>> { [" "] = new List<long> { now } }, now));
+            Assert.Throws<FormatException>(() => GameProcess.Rule("SerializeChickenEggTimes", new Dictionary<string, List<long>> { [" "] = new List<long> { now } }, now));
 
             string a = B64("a") + "|";
             foreach (string bad in new[] { a + "1,2,3,4", a + "+5", a + " 5", a + "0", a + (DateTime.MaxValue.Ticks + 1), a, a + "5|6", B64("a"),
                 a + "5\n" + a + "6", B64(" ") + "|5", "?|5", new string('x', 2097153), null })
-                Assert.Throws<FormatException>(() => Call("ParseChickenEggTimes", bad, now));
+                Assert.Throws<FormatException>(() => GameProcess.Rule("ParseChickenEggTimes", bad, now));
         }
 
         [Fact]
         public void QuarantineChatRefusesCommandsAndBlankText()
         {
-            Assert.True((bool)Call("QuarantineChatAllowed", "hello /there"));
+            Assert.True((bool)GameProcess.Rule("QuarantineChatAllowed", "hello /there"));
             foreach (string text in new[] { "/kill", "   /kill", "", "  \t", null })
-                Assert.False((bool)Call("QuarantineChatAllowed", text));
+                Assert.False((bool)GameProcess.Rule("QuarantineChatAllowed", text));
         }
     }
 }

@@ -27,8 +27,7 @@ namespace AdminManager.Tests
             client.WaitFor("Spawned Bob");
             host.WaitFor("Player Bob connected");
             // Bob's character reaches the host after Bob has joined.
-            for (int i = 0; i < 50 && !host.World().Contains("player Bob "); i++) System.Threading.Thread.Sleep(200);
-            Assert.Contains("player Bob ", host.World());
+            GameProcess.Until(host.World, w => w.Contains("player Bob "));
 
             host.Send("key F4");
             host.Await("Admin Manager  v1.0.2  |  Admin  |  host");

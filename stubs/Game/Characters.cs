@@ -84,7 +84,7 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     internal Inventory m_inventory;
-    internal int m_attacks, m_attackTriggers, m_pickups, m_drops, m_uses;
+    internal int m_attacks;
 
     protected override void Awake() { base.Awake(); m_inventory = new Inventory(8, 4); }
 
@@ -103,7 +103,7 @@ public class Humanoid : Character
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnAttackTrigger() { m_attackTriggers++; }
+    public void OnAttackTrigger() { } // the blow itself lands in StartAttack
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
@@ -113,7 +113,6 @@ public class Humanoid : Character
         ZNetView view = go.GetComponent<ZNetView>();
         view.ClaimOwnership();
         if (!m_inventory.AddItem(drop.m_itemData.m_dropPrefab, drop.m_itemData.m_stack)) return false;
-        m_pickups++;
         ZNetScene.instance.Destroy(go);
         return true;
     }
@@ -125,7 +124,6 @@ public class Humanoid : Character
         if (amount == item.m_stack && item.m_equipped) UnequipItem(item, false);
         ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up * 0.5f, Quaternion.identity);
         inventory.RemoveItem(item, amount);
-        m_drops++;
         return true;
     }
 
@@ -133,7 +131,6 @@ public class Humanoid : Character
     public bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (item == null) return false;
-        m_uses++;
         if (item.m_shared.m_consumable) { inventory.RemoveItem(item, 1); SetHealth(GetHealth() + 20f); }
         else if (item.m_shared.m_equipable) { if (item.m_equipped) UnequipItem(item); else EquipItem(item); }
         return true;
@@ -181,7 +178,7 @@ public class Player : Humanoid
     float m_stamina = 100f;
     float m_maxStamina = 100f;
     SEMan m_seman;
-    internal int m_jumps, m_dodges, m_blocks, m_interacts, m_placed, m_removed, m_repairs, m_hotbarUses, m_guardianUses, m_autoPickups, m_teleports;
+    internal int m_jumps, m_dodges, m_blocks, m_interacts, m_placed, m_removed, m_hotbarUses, m_guardianUses, m_teleports;
 
     protected override void Awake()
     {
@@ -325,7 +322,7 @@ public class Player : Humanoid
     {
         if (!m_enableAutoPickup) return;
         foreach (ItemDrop drop in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-            if (drop != null && Vector3.Distance(drop.transform.position, transform.position) < 1.5f && Pickup(drop.gameObject)) m_autoPickups++;
+            if (drop != null && Vector3.Distance(drop.transform.position, transform.position) < 1.5f) Pickup(drop.gameObject);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -340,7 +337,8 @@ public class Player : Humanoid
     bool StartGuardianPower() { m_guardianUses++; return true; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Repair(ItemDrop.ItemData toolItem, Piece repairPiece) { m_repairs++; return true; }
+    // Pieces take no damage in the stand-in, so a repair has nothing to restore.
+    public bool Repair(ItemDrop.ItemData toolItem, Piece repairPiece) => repairPiece != null;
 
     internal bool InPlacementMode() => HasEquipped("Hammer");
 
@@ -425,6 +423,7 @@ public class Player : Humanoid
         ZNetScene.instance.Destroy(gameObject);
     }
 
+    // Nothing in the stand-in world can be sat on, steered or attached to.
     public void StopDoodadControl() { }
     public bool IsAttached() => false;
     public void AttachStop() { }

@@ -349,6 +349,7 @@ public class Chat : Terminal
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 
+    // Typed chat arrives whole through the `chat` command, so the field never keeps focus.
     public bool HasFocus() => false;
 
     // Text typed into the chat field: a leading "/" runs it as a command, anything else is said.

@@ -62,6 +62,7 @@ public class ZNet : MonoBehaviour
     public bool LocalPlayerIsAdminOrHost() => m_isServer || m_localAdmin;
     public ZDOID LocalPlayerCharacterID => Player.m_localPlayer != null ? Player.m_localPlayer.GetZDOID() : ZDOID.None;
     public double GetTimeSeconds() => m_netTime;
+    // A save here is written at once, so none is ever in progress or held back.
     public bool IsSaving() => false;
     public bool HardSaveBlock() => false;
     public static void SetExternalError(ConnectionStatus error) { s_externalError = error; }
