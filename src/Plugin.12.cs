@@ -279,11 +279,11 @@ namespace AdminManager
         private static void RPC_Perms(long sender, string data)
         {
             if (!IsServerMessage(sender)) return;
-            string[] before = SerializePerms(false).Split('\n');
+            List<string> before = m_instance == null ? null : PermKeys.Where(m_instance.CanUse).ToList();
             m_hostPlayerId = ParsePerms(data);
-            // A revoked permission switches its cheat off at once instead of waiting for a toggle;
-            // a poll that revokes nothing leaves an ability an admin gave alone.
-            if (m_instance != null && before.Except(SerializePerms(false).Split('\n')).Any(row => row.Length > 0)) m_instance.EnforcePerms();
+            // Only a right the local player itself loses switches its cheat off at once; an update
+            // that takes nothing from it (a poll, a change for someone else) leaves an ability an admin gave alone.
+            if (before != null && before.Any(perm => !m_instance.CanUse(perm))) m_instance.EnforcePerms();
         }
 
         // ── Bans ───────────────────────────────────────────────────────────

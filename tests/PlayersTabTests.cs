@@ -81,7 +81,15 @@ namespace AdminManager.Tests
             host.Await("Clear Status sent to the player.");
             Until(bob, "Bob", l => l.Contains("health=100/100") && l.Contains("god=1 ghost=1 fly=1 nocost=1") && l.Contains("status=[]"));
             Assert.Contains("SwordIron x1 @0,0 E dur=200/200", bob.World());
-            // The client's perms poll (every 3 s) leaves what the admin gave alone.
+            // A rights change for someone else (the host's own God card) and the client's perms
+            // poll (every 3 s) leave what the admin gave alone.
+            host.Send("click Perms", "click Alice");
+            host.Await("Make this player Admin");
+            string godCard = "click " + (int.Parse(Regex.Matches(host.Screen(), @"\[(\d+)\] label ""- God""")[^1].Groups[1].Value) - 1);
+            host.Send(godCard);
+            host.Await("God allowed for this player.");
+            host.Send(godCard);
+            host.Await("God revoked for this player.");
             Thread.Sleep(4000);
             string after = bob.PlayerLine("Bob"); Assert.True(after.Contains("god=1 ghost=1 fly=1 nocost=1"), after + "\n" + bob.Output);
             Assert.Contains("god=1 ghost=1 fly=1 nocost=1", host.PlayerLine("Bob"));
