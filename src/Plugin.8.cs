@@ -95,7 +95,9 @@ namespace AdminManager
                 // The unlimitedweight overlay is smaller and placed in the corner; every other
                 // overlay is centred at 72% size.
                 Texture2D combined = OverlayIcon(baseTex, overlayTex, (entry.Key == "unlimitedweight") ? 0.56f : 0.72f, entry.Key == "unlimitedweight");
-                if (combined == null) continue;
+                UnityEngine.Object.Destroy(overlayTex);
+                // baseTex handed back means nothing was drawn, so the key is not marked done.
+                if (combined == null || ReferenceEquals(combined, baseTex)) continue;
                 m_icons[entry.Key] = combined;
                 m_uiOverlayDone.Add(entry.Key);
             }
@@ -120,6 +122,8 @@ namespace AdminManager
             Texture2D overlayTex = TextureFromSprite(capeIcons[0]);
             if (overlayTex == null) return;
             Texture2D combined = OverlayIcon(baseTex, overlayTex, 0.42f, true);
+            // A cropped copy is only the blend's source; the sprite's own texture is shared.
+            if (!ReferenceEquals(overlayTex, capeIcons[0].texture)) UnityEngine.Object.Destroy(overlayTex);
             // OverlayIcon hands back baseTex when it cannot combine the two; that case is not
             // marked done, so the overlay is attempted again later.
             if (combined == null || ReferenceEquals(combined, baseTex)) return;

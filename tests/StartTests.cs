@@ -35,5 +35,19 @@ namespace AdminManager.Tests
             host.Send("key F4");
             Assert.DoesNotContain("window \"Admin Manager\"", host.Screen());
         }
+
+        [Fact]
+        public void HeaderStarPointsUp()
+        {
+            // Texture rows grow upward: a quarter from the top lies inside the upper point, and
+            // near the bottom row the gap between the two lower points is clear.
+            var sprites = new AdminManager.UI.FallbackSpriteFactory();
+            sprites.EnsureBuilt();
+            UnityEngine.Texture2D star = sprites.Star.texture;
+            UnityEngine.Color32[] pixels = star.GetPixels32();
+            int size = star.width;
+            Assert.NotEqual(0, pixels[size * 3 / 4 * size + size / 2].a);
+            Assert.Equal(0, pixels[3 * size + size / 2].a);
+        }
     }
 }

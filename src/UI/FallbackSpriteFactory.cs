@@ -247,8 +247,8 @@ namespace AdminManager.UI
             for (int i = 0; i < 10; i++)
             {
                 // Ten vertices π/5 apart alternate between outer and inner radius, starting at
-                // −π/2 (straight down from the centre in texture rows).
-                float angle = -Mathf.PI * 0.5f + i * Mathf.PI / 5f;
+                // π/2 (straight up from the centre, since texture rows grow upward).
+                float angle = Mathf.PI * 0.5f + i * Mathf.PI / 5f;
                 float radius = i % 2 == 0 ? outer : innerRadius;
                 points[i] = new Vector2(center + Mathf.Cos(angle) * radius, center + Mathf.Sin(angle) * radius);
             }

@@ -365,7 +365,7 @@ public static class IconFactory
                 {
                     Put(t, x, y, red, s);
                 }
-                else if (r > outer && r <= outer + 2f)
+                else if (r > outer + thick * 0.5f && r <= outer + thick * 0.5f + 2f)
                 {
                     Put(t, x, y, outline, s);
                 }
@@ -373,7 +373,8 @@ public static class IconFactory
         }
     }
 
-    // Thick circular arc (ring segment). Angles in degrees, measured from +x towards +y and normalised to 0..360.
+    // Thick circular arc (ring segment). Angles in degrees, measured from +x towards +y and normalised to 0..360;
+    // a negative startDeg reaches back past 0.
     private static void RingArc(Texture2D t, int s, Color c, float r, float thickness, float startDeg, float endDeg)
     {
         int cx = s / 2;
@@ -391,14 +392,14 @@ public static class IconFactory
                 }
 
                 // Atan2 returns values in −180..180. Adding 360 to negatives maps them onto
-                // 0..360, and startDeg and endDeg are compared against that range.
+                // 0..360; ang − 360 is compared too, so an arc from −30 covers 330..360.
                 float ang = Mathf.Atan2(dy, dx) * Mathf.Rad2Deg;
                 if (ang < 0)
                 {
                     ang += 360f;
                 }
 
-                if (ang >= startDeg && ang <= endDeg)
+                if ((ang >= startDeg && ang <= endDeg) || (ang - 360f >= startDeg && ang - 360f <= endDeg))
                 {
                     Put(t, x, y, c, s);
                 }
@@ -436,9 +437,9 @@ public static class IconFactory
         FillRect(t, x0, y0, w, 1, col, size);
         for (int i = 0; i < w; i++)
         {
-            // The diagonal runs from the bottom bar at i = 0 to the top bar at i = w − 1. For
-            // example, with w = h = 8, the row drops by one per column.
-            int y = y0 + h - 1 - i * (h - 1) / (w - 1);
+            // Rows grow upward, so the diagonal runs from the bottom bar at i = 0 to the top bar at
+            // i = w − 1. For example, with w = h = 8, the row rises by one per column.
+            int y = y0 + i * (h - 1) / (w - 1);
             Put(t, x0 + i, y, col, size);
             // The extra pixel one row down makes the diagonal 2 pixels thick.
             Put(t, x0 + i, y - 1, col, size);

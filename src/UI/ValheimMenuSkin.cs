@@ -95,7 +95,7 @@ internal static class ValheimMenuSkin
         skin.toggle.onNormal.textColor = gold;
         // Padding and margin values from the base skin are shared objects; assigning a new
         // RectOffset avoids depending on that shared state.
-        skin.toggle.padding.top = 3;
+        skin.toggle.padding = new RectOffset(skin.toggle.padding.left, skin.toggle.padding.right, 3, skin.toggle.padding.bottom);
         skin.toggle.margin = new RectOffset(6, 6, 8, 8);
 
         GUIStyle title = new GUIStyle(skin.label)
