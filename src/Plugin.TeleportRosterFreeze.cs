@@ -9,8 +9,6 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using GUI = UnityEngine.GUILayout;
-using GUIControl = UnityEngine.GUI;
 
 namespace AdminManager {
     public partial class Plugin : BaseUnityPlugin {
@@ -185,13 +183,13 @@ namespace AdminManager {
             return false;
         }
         private void DrawOfflineTab() {
-            GUI.Label("Previously connected players", m_centerLabel);
-            GUI.Label("Manage saved permissions and admin access while players are offline.", m_centerLabel);
-            m_rosterSearch = GUI.TextField(m_rosterSearch, GUILayout.Height(28f));
-            GUI.BeginHorizontal();
-            GUI.FlexibleSpace();
-            GUI.BeginVertical(GUILayout.Width(Math.Min(520f, m_window.width - 64f)));
-            m_rosterScroll = GUI.BeginScrollView(m_rosterScroll, GUILayout.Height(160f));
+            GUILayout.Label("Previously connected players", m_centerLabel);
+            GUILayout.Label("Manage saved permissions and admin access while players are offline.", m_centerLabel);
+            m_rosterSearch = GUILayout.TextField(m_rosterSearch, GUILayout.Height(28f));
+            GUILayout.BeginHorizontal();
+            GUILayout.FlexibleSpace();
+            GUILayout.BeginVertical(GUILayout.Width(Math.Min(520f, m_window.width - 64f)));
+            m_rosterScroll = GUILayout.BeginScrollView(m_rosterScroll, GUILayout.Height(160f));
             List<KnownPlayer> rows = new List<KnownPlayer>(m_knownPlayers.Values);
             rows.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
             int visible = 0;
@@ -202,32 +200,32 @@ namespace AdminManager {
                     (p.Name ?? "").IndexOf(m_rosterSearch, StringComparison.OrdinalIgnoreCase) < 0 &&
                     !p.Id.ToString().Contains(m_rosterSearch)) continue;
                 visible++;
-                if (GUI.Button(p.Name, p.Id == m_offlineSelection ? m_tabActive : m_buttonStyle, GUILayout.Height(30f)))
+                if (GUILayout.Button(p.Name, p.Id == m_offlineSelection ? m_tabActive : m_buttonStyle, GUILayout.Height(30f)))
                     m_offlineSelection = p.Id;
             }
-            if (visible == 0) GUI.Label("No offline players recorded yet.");
-            GUI.EndScrollView();
-            GUI.EndVertical();
-            GUI.FlexibleSpace();
-            GUI.EndHorizontal();
+            if (visible == 0) GUILayout.Label("No offline players recorded yet.");
+            GUILayout.EndScrollView();
+            GUILayout.EndVertical();
+            GUILayout.FlexibleSpace();
+            GUILayout.EndHorizontal();
             GUILayout.Space(12f);
-            GUI.BeginHorizontal();
-            GUI.FlexibleSpace();
-            GUI.BeginVertical(GUILayout.Width(Math.Min(520f, m_window.width - 64f)));
+            GUILayout.BeginHorizontal();
+            GUILayout.FlexibleSpace();
+            GUILayout.BeginVertical(GUILayout.Width(Math.Min(520f, m_window.width - 64f)));
             // Checked again every frame, because the selected player may have come online since it
             // was picked.
             if (m_knownPlayers.TryGetValue(m_offlineSelection, out KnownPlayer selected) && !IsOnline(selected.Id)) {
-                GUI.Label(selected.Name, m_centerLabel);
-                GUI.Label("Player ID: " + selected.Id, m_centerLabel);
-                GUI.Label("Inventory unavailable while offline.", m_centerLabel);
-                GUI.Label("Last seen: " + (selected.LastSeen > 0 ? new DateTime(selected.LastSeen, DateTimeKind.Utc).ToLocalTime().ToString("g") : "not recorded yet"), m_centerLabel);
-                if (GUI.Button(IsModAdmin(selected.Id) ? "Remove mod Admin" : "Grant mod Admin", m_buttonStyle, GUILayout.Height(30f))) ToggleAdmin(selected.Id);
+                GUILayout.Label(selected.Name, m_centerLabel);
+                GUILayout.Label("Player ID: " + selected.Id, m_centerLabel);
+                GUILayout.Label("Inventory unavailable while offline.", m_centerLabel);
+                GUILayout.Label("Last seen: " + (selected.LastSeen > 0 ? new DateTime(selected.LastSeen, DateTimeKind.Utc).ToLocalTime().ToString("g") : "not recorded yet"), m_centerLabel);
+                if (GUILayout.Button(IsModAdmin(selected.Id) ? "Remove mod Admin" : "Grant mod Admin", m_buttonStyle, GUILayout.Height(30f))) ToggleAdmin(selected.Id);
                 DrawQuarantineProfileTools(selected.Id, false);
-                if (GUI.Button("Ban this player", m_buttonStyle, GUILayout.Height(30f))) SendFeature("AdminManager_OfflineBan", selected.Id);
-            } else GUI.Label("Select an offline player.", m_centerLabel);
-            GUI.EndVertical();
-            GUI.FlexibleSpace();
-            GUI.EndHorizontal();
+                if (GUILayout.Button("Ban this player", m_buttonStyle, GUILayout.Height(30f))) SendFeature("AdminManager_OfflineBan", selected.Id);
+            } else GUILayout.Label("Select an offline player.", m_centerLabel);
+            GUILayout.EndVertical();
+            GUILayout.FlexibleSpace();
+            GUILayout.EndHorizontal();
             if (m_knownPlayers.TryGetValue(m_offlineSelection, out selected) && !IsOnline(selected.Id)) DrawPermGrid(selected.Id);
         }
         private static void RPC_OfflineBan(long sender, long id) {

@@ -4,7 +4,6 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using IO = System.IO.File;
 using UnityEngine;
 
 namespace AdminManager
