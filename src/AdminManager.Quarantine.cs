@@ -89,9 +89,9 @@ namespace AdminManager
         private void ApplyQuarantinePatches()
         {
             foreach (Tuple<Type, string, string> target in QuarantinePatchTargets())
-                PatchResource(target.Item1, target.Item2, target.Item3);
+                PatchMethod(target.Item1, target.Item2, target.Item3);
             // GetButton and GetButtonDown are overloaded, so the string overload is picked
-            // explicitly. PatchResource looks methods up by name only.
+            // explicitly. PatchMethod looks methods up by name only.
             foreach (string name in new[] { nameof(ZInput.GetButton),
                                             nameof(ZInput.GetButtonDown) })
             {
@@ -214,15 +214,15 @@ namespace AdminManager
 
         private void ApplyResourcePatches()
         {
-            PatchResource(typeof(Player), nameof(Player.GetMaxCarryWeight),
+            PatchMethod(typeof(Player), nameof(Player.GetMaxCarryWeight),
                           nameof(CarryWeightPostfix), false);
-            PatchResource(typeof(Player), nameof(Player.UseStamina),
+            PatchMethod(typeof(Player), nameof(Player.UseStamina),
                           nameof(StaminaUsePrefix));
-            PatchResource(typeof(Player), nameof(Player.RPC_UseStamina),
+            PatchMethod(typeof(Player), nameof(Player.RPC_UseStamina),
                           nameof(StaminaUsePrefix));
-            PatchResource(typeof(Player), nameof(Player.HaveStamina),
+            PatchMethod(typeof(Player), nameof(Player.HaveStamina),
                           nameof(StaminaAvailablePostfix), false);
-            PatchResource(typeof(InventoryGui),
+            PatchMethod(typeof(InventoryGui),
                           nameof(InventoryGui.UpdateInventoryWeight),
                           nameof(InventoryWeightPrefix));
         }
@@ -231,7 +231,7 @@ namespace AdminManager
         /// A missing target throws instead of being skipped, so a renamed game method fails at
         /// startup rather than leaving a feature silently unpatched.
         /// </summary>
-        private void PatchResource(Type owner, string name, string patch,
+        private void PatchMethod(Type owner, string name, string patch,
                                    bool prefix = true)
         {
             var original = AccessTools.Method(owner, name);

@@ -39,7 +39,7 @@ namespace AdminManager
             return m_hostPlayerId;
         }
 
-        private static bool IsSenderAdmin(long sender)
+        private static bool IsHostOrServerAdmin(long sender)
         {
             // World admin: the host itself or an account on the game's own admin list.
             if (ZNet.instance == null) return false;
@@ -53,7 +53,7 @@ namespace AdminManager
             // A quarantined account loses every admin right; PeerQuarantined never matches the
             // host itself.
             if (ZNet.instance == null || (m_instance != null && m_instance.PeerQuarantined(sender))) return false;
-            return IsSenderAdmin(sender) || IsModAdmin(PeerPlayerId(ZNet.instance.GetPeer(sender)));
+            return IsHostOrServerAdmin(sender) || IsModAdmin(PeerPlayerId(ZNet.instance.GetPeer(sender)));
         }
 
         private static bool IsModAdmin(long pid) { return pid != 0L && m_admins.Contains(pid); }

@@ -252,10 +252,10 @@ namespace AdminManager {
             ZRoutedRpc.instance.Register<ZDOID, bool, bool>("AdminManager_FreezeResult", RPC_FreezeResult);
         }
         private void ApplyFreezePatches() {
-            PatchResource(typeof(Player), "FixedUpdate", "FreezeFixedPostfix", false);
-            PatchResource(typeof(Player), "TakeInput", "FreezeInputPostfix", false);
-            PatchResource(typeof(Character), "TakeInput", "FreezeCharacterInputPostfix", false);
-            PatchResource(typeof(PlayerController), "TakeInput", "FreezeControllerInputPostfix", false);
+            PatchMethod(typeof(Player), "FixedUpdate", "FreezeFixedPostfix", false);
+            PatchMethod(typeof(Player), "TakeInput", "FreezeInputPostfix", false);
+            PatchMethod(typeof(Character), "TakeInput", "FreezeCharacterInputPostfix", false);
+            PatchMethod(typeof(PlayerController), "TakeInput", "FreezeControllerInputPostfix", false);
             var start = AccessTools.Method(typeof(Humanoid), "StartAttack", new Type[] { typeof(Character), typeof(bool) });
             m_harmony.Patch(start, prefix: new HarmonyMethod(AccessTools.Method(typeof(Plugin), "FreezeAttackPrefix")));
         }

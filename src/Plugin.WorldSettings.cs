@@ -33,7 +33,7 @@ namespace AdminManager
         private bool IsLocalWorldAdmin()
         { return !LocalQuarantined && ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost(); }
         private static bool WorldAdminSender(long sender)
-        { return IsSenderAdmin(sender) && (m_instance == null || !m_instance.PeerQuarantined(sender)); }
+        { return IsHostOrServerAdmin(sender) && (m_instance == null || !m_instance.PeerQuarantined(sender)); }
 
         private void RegisterWorldSettings()
         {

@@ -138,9 +138,9 @@ namespace AdminManager
         private void InitializeInvisibility()
         {
             foreach (var target in InvisiblePatchTargets())
-                PatchResource(target.Item1, target.Item2, target.Item3, true);
-            PatchResource(typeof(ZNet), "GetOtherPublicPlayers", "InvisibleMapPostfix", false);
-            PatchResource(typeof(ZNet), "UpdatePlayerList", "InvisiblePlayerListPostfix", false);
+                PatchMethod(target.Item1, target.Item2, target.Item3, true);
+            PatchMethod(typeof(ZNet), "GetOtherPublicPlayers", "InvisibleMapPostfix", false);
+            PatchMethod(typeof(ZNet), "UpdatePlayerList", "InvisiblePlayerListPostfix", false);
 
             new Terminal.ConsoleCommand("aminvisible", "Admin Manager: toggle player invisibility (admin only).",
                 args =>
