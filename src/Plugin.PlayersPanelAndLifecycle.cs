@@ -298,7 +298,7 @@ namespace AdminManager
             // The Harmony instance id is the plugin GUID, so these patches can be told apart from
             // other mods' patches.
             m_harmony = new Harmony(PluginGuid);
-            BrowserPatches.Apply(m_harmony, msg => Logger.LogInfo(msg), msg => Logger.LogError(msg));
+            InputBlockPatches.Apply(m_harmony, msg => Logger.LogInfo(msg), msg => Logger.LogError(msg));
             BuildCameraPatches.Apply(m_harmony, msg => Logger.LogInfo(msg), msg => Logger.LogError(msg));
             ApplyResourcePatches();
             ApplyFreezePatches();

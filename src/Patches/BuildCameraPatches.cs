@@ -240,7 +240,7 @@ namespace AdminManager.Patches
                 {
                     return true;
                 }
-                // While a browser is open even placement is not updated.
+                // While the admin window is open even placement is not updated.
                 if (InputBlock.Active)
                 {
                     return false;

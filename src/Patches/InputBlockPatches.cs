@@ -8,14 +8,14 @@ namespace AdminManager.Patches
 {
     public static class InputBlock
     {
-        // Active is set while a modal browser is open, so the game sees no
+        // Active is set while the admin window is open, so the game sees no
         // input. TextEntry is set while an input field owns the keyboard, so
         // named button presses don't trigger game actions mid-typing.
         public static bool Active;
         public static bool TextEntry;
 
         /// <summary>
-        /// Clearing the block also clears text entry, so a field left focused when the browser
+        /// Clearing the block also clears text entry, so a field left focused when the window
         /// closes cannot keep suppressing buttons.
         /// </summary>
         public static void Set(bool value)
@@ -33,7 +33,7 @@ namespace AdminManager.Patches
         }
     }
 
-    public static class BrowserPatches
+    public static class InputBlockPatches
     {
         public static int Apply(Harmony harmony, Action<string> log, Action<string> logError)
         {
@@ -42,12 +42,12 @@ namespace AdminManager.Patches
             // mouse wheel are suppressed before it.
             Target[] targets = new[]
             {
-                new Target(typeof(Character), "TakeInput", Type.EmptyTypes, typeof(BrowserPatches).GetMethod("CharacterTakeInput", BindingFlags.Static | BindingFlags.NonPublic)),
-                new Target(typeof(Player), "TakeInput", Type.EmptyTypes, typeof(BrowserPatches).GetMethod("PlayerTakeInput", BindingFlags.Static | BindingFlags.NonPublic)),
-                new Target(typeof(PlayerController), "TakeInput", new[] { typeof(bool) }, typeof(BrowserPatches).GetMethod("PlayerControllerTakeInput", BindingFlags.Static | BindingFlags.NonPublic)),
-                new Target(typeof(GameCamera), "UpdateMouseCapture", Type.EmptyTypes, typeof(BrowserPatches).GetMethod("CursorTakeover", BindingFlags.Static | BindingFlags.NonPublic)),
-                new Target(typeof(ZInput), "GetButtonDown", new[] { typeof(string) }, null, typeof(BrowserPatches).GetMethod("SuppressNamedButtons", BindingFlags.Static | BindingFlags.NonPublic)),
-                new Target(typeof(ZInput), "GetMouseScrollWheel", Type.EmptyTypes, null, typeof(BrowserPatches).GetMethod("SuppressMouseWheel", BindingFlags.Static | BindingFlags.NonPublic)),
+                new Target(typeof(Character), "TakeInput", Type.EmptyTypes, typeof(InputBlockPatches).GetMethod("CharacterTakeInput", BindingFlags.Static | BindingFlags.NonPublic)),
+                new Target(typeof(Player), "TakeInput", Type.EmptyTypes, typeof(InputBlockPatches).GetMethod("PlayerTakeInput", BindingFlags.Static | BindingFlags.NonPublic)),
+                new Target(typeof(PlayerController), "TakeInput", new[] { typeof(bool) }, typeof(InputBlockPatches).GetMethod("PlayerControllerTakeInput", BindingFlags.Static | BindingFlags.NonPublic)),
+                new Target(typeof(GameCamera), "UpdateMouseCapture", Type.EmptyTypes, typeof(InputBlockPatches).GetMethod("CursorTakeover", BindingFlags.Static | BindingFlags.NonPublic)),
+                new Target(typeof(ZInput), "GetButtonDown", new[] { typeof(string) }, null, typeof(InputBlockPatches).GetMethod("SuppressNamedButtons", BindingFlags.Static | BindingFlags.NonPublic)),
+                new Target(typeof(ZInput), "GetMouseScrollWheel", Type.EmptyTypes, null, typeof(InputBlockPatches).GetMethod("SuppressMouseWheel", BindingFlags.Static | BindingFlags.NonPublic)),
             };
             int applied = 0;
             List<string> skipped = new List<string>();
@@ -65,16 +65,16 @@ namespace AdminManager.Patches
                     }
                     // A null MethodInfo here means the handler name no longer matches a method in
                     // this class.
-                    if (target.Prefix == null && target.Patch == null)
+                    if (target.Prefix == null && target.Postfix == null)
                     {
                         skipped.Add(label + ": patch method missing");
                         continue;
                     }
                     HarmonyMethod prefix = target.Prefix == null ? null : new HarmonyMethod(target.Prefix);
-                    HarmonyMethod patch = target.Patch == null ? null : new HarmonyMethod(target.Patch);
+                    HarmonyMethod postfix = target.Postfix == null ? null : new HarmonyMethod(target.Postfix);
                     // Prefix and postfix go in Harmony's prefix and postfix positions
                     // respectively.
-                    harmony.Patch(original, prefix, patch);
+                    harmony.Patch(original, prefix, postfix);
                     applied++;
                     if (log != null)
                     {
@@ -204,7 +204,7 @@ namespace AdminManager.Patches
         }
 
         /// <summary>
-        /// Postfix, so it overrides whatever lock state the game just set each frame the browser is
+        /// Postfix, so it overrides whatever lock state the game just set each frame the window is
         /// open.
         /// </summary>
         private static void CursorTakeover()
@@ -229,18 +229,18 @@ namespace AdminManager.Patches
             public readonly string Method;
             public readonly Type[] Parameters;
             public readonly MethodInfo Prefix;
-            public readonly MethodInfo Patch;
+            public readonly MethodInfo Postfix;
 
             /// <summary>
             /// Note the argument order: the fourth argument is the postfix and the prefix comes
             /// last.
             /// </summary>
-            public Target(Type owner, string method, Type[] parameters, MethodInfo patch, MethodInfo prefix = null)
+            public Target(Type owner, string method, Type[] parameters, MethodInfo postfix, MethodInfo prefix = null)
             {
                 Owner = owner;
                 Method = method;
                 Parameters = parameters;
-                Patch = patch;
+                Postfix = postfix;
                 Prefix = prefix;
             }
         }
