@@ -90,7 +90,7 @@
         if (m_instance == null || !__instance.IsServer() || peer?.m_rpc == null || !m_instance.m_clientGates.TryGetValue(peer.m_rpc, out var gate)) return;
         // Field order is protocol, nonce, version, fingerprint, required. RPC_ClientChallenge
         // reads them in this order and expects nothing after them.
-        var package = new ZPackage(); package.Write(1); package.Write(gate.Nonce); package.Write(PluginVersion); package.Write(m_instance.m_buildFingerprint); package.Write(gate.Required);
+        var package = new ZPackage(); package.Write(ClientHandshakeProtocol); package.Write(gate.Nonce); package.Write(PluginVersion); package.Write(m_instance.m_buildFingerprint); package.Write(gate.Required);
         peer.m_rpc.Invoke("AdminManager_ClientChallenge", package);
     }
 
@@ -103,12 +103,12 @@
             int protocol = package.ReadInt(); string nonce = package.ReadString(); string version = package.ReadString(); string hash = package.ReadString(); bool serverRequired = package.ReadBool();
             // Trailing bytes or malformed fields drop the challenge silently, with no reply.
             if (package.GetPos() != package.Size() || !ValidHandshakeNonce(nonce) || version.Length > 32 || !ValidBuildFingerprint(hash)) return;
-            if (serverRequired && (protocol != 1 || !MatchingClientBuild(version, hash, PluginVersion, m_instance.m_buildFingerprint)))
+            if (serverRequired && (protocol != ClientHandshakeProtocol || !MatchingClientBuild(version, hash, PluginVersion, m_instance.m_buildFingerprint)))
                 // Incompatible local installation. Do not reject the server.
                 m_instance.m_connectionNotice = "This server requires Admin Manager " + version + " with the exact same build. Install the server owner's package and restart Valheim.";
             // The client replies even when its build differs, so the server can decide. It echoes
             // the server's nonce unchanged.
-            var reply = new ZPackage(); reply.Write(1); reply.Write(nonce); reply.Write(PluginVersion); reply.Write(m_instance.m_buildFingerprint); rpc.Invoke("AdminManager_ClientHello", reply);
+            var reply = new ZPackage(); reply.Write(ClientHandshakeProtocol); reply.Write(nonce); reply.Write(PluginVersion); reply.Write(m_instance.m_buildFingerprint); rpc.Invoke("AdminManager_ClientHello", reply);
         } catch (Exception e) { Log.LogWarning("Invalid Admin Manager server handshake: " + e.Message); }
     }
 
@@ -121,7 +121,7 @@
             int protocol = package.ReadInt(); string nonce = package.ReadString(); string version = package.ReadString(); string hash = package.ReadString();
             // A hello whose nonce does not match this gate's challenge is ignored.
             if (package.GetPos() != package.Size() || !MatchesHandshakeNonce(gate.Nonce, nonce)) return;
-            bool exact = protocol == 1 && MatchingClientBuild(PluginVersion, m_instance.m_buildFingerprint, version, hash);
+            bool exact = protocol == ClientHandshakeProtocol && MatchingClientBuild(PluginVersion, m_instance.m_buildFingerprint, version, hash);
             // In required mode a mismatch rejects the client. Otherwise the client is admitted
             // unverified, with a warning.
             if (!exact && gate.Required) { m_instance.RejectClient(gate, "Incompatible Admin Manager build. Install Admin Manager " + PluginVersion + " from the server owner and restart Valheim."); return; }

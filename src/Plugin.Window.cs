@@ -173,7 +173,7 @@ namespace AdminManager
             // Diagnostics for non-admins: player id (0 with no local player) and the global /
             // per-player permission counts. This helps explain why cards are missing.
             if (!admin) role = role + "  pid=" + (Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L) + "  perms=" + m_permGlobal.Count + "/" + m_permPlayers.Count;
-            GUILayout.Label("Admin Manager  v1.0.2  |  " + (admin ? "Admin" : "Player") + "  |  " + role, foot, GUILayout.Height(16f));
+            GUILayout.Label("Admin Manager  v" + PluginVersion + "  |  " + (admin ? "Admin" : "Player") + "  |  " + role, foot, GUILayout.Height(16f));
             GUILayout.EndVertical();
             GUI.DragWindow();
         }

@@ -408,9 +408,9 @@ namespace AdminManager.Patches
                 Vector3 p = player.transform.position;
                 Vector3 c = cam.transform.position;
                 Vector3 d = new Vector3(c.x - p.x, 0f, c.z - p.z);
-                if (d.magnitude > 90f)
+                if (d.magnitude > BuildCam.LoadedAreaLimit)
                 {
-                    d = d.normalized * 90f;
+                    d = d.normalized * BuildCam.LoadedAreaLimit;
                     c.x = p.x + d.x;
                     c.z = p.z + d.z;
                 }
@@ -435,7 +435,7 @@ namespace AdminManager.Patches
                 }
                 Vector3 player3 = player.transform.position;
                 Vector3 station = player3;
-                float range = 30f;
+                float range = BuildCam.WorkbenchMargin;
                 List<CraftingStation> stations = AllStations();
                 if (stations != null)
                 {
@@ -454,7 +454,7 @@ namespace AdminManager.Patches
                         {
                             best = dist;
                             station = s.transform.position;
-                            range = s.GetStationBuildRange() + 30f;
+                            range = s.GetStationBuildRange() + BuildCam.WorkbenchMargin;
                         }
                     }
                 }
@@ -469,9 +469,9 @@ namespace AdminManager.Patches
                 // The player limit is applied second, so when the two limits disagree the 90m
                 // player radius wins.
                 Vector3 p2 = new Vector3(c.x - player3.x, 0f, c.z - player3.z);
-                if (p2.magnitude > 90f)
+                if (p2.magnitude > BuildCam.LoadedAreaLimit)
                 {
-                    p2 = p2.normalized * 90f;
+                    p2 = p2.normalized * BuildCam.LoadedAreaLimit;
                     c.x = player3.x + p2.x;
                     c.z = player3.z + p2.z;
                 }
