@@ -302,7 +302,7 @@ namespace AdminManager
             {
                 // Only these four commands are recorded as local state, under player id 0. Other
                 // toggles only run the command and keep no tracked value.
-                if (run) { Run(command); if (command == "god" || command == "ghost" || command == "fly" || command == "nocost") { bool nxt = !on; SetTracked(0L, command, nxt); } }
+                if (run) { Run(command); if (command == "god" || command == "ghost" || command == "fly" || command == "nocost") SetTracked(0L, command, !on); }
             }
             GUI.color = prevColor;
         }
@@ -325,14 +325,14 @@ namespace AdminManager
             Texture2D icon = m_icons.ContainsKey(action) ? m_icons[action] : m_sprites.PlaceholderIcon.texture;
             if (GUILayout.Button(new GUIContent(label, icon), m_buttonStyle, GUILayout.Height(42f)))
             {
-                bool nxt = !on;
-                SetTracked(pid, action, nxt);
+                bool next = !on;
+                SetTracked(pid, action, next);
                 // The request goes through the server, which checks permissions. For the local
                 // player the change is also applied at once, so the button reflects it without
                 // waiting.
-                SendAction(pid, action, nxt);
+                SendAction(pid, action, next);
                 if (p == Player.m_localPlayer)
-                    ApplyPlayerAction(p, action, nxt);
+                    ApplyPlayerAction(p, action, next);
             }
             GUI.color = prevColor;
         }
@@ -605,12 +605,12 @@ namespace AdminManager
                     }
                     else
                     {
-                        long pr = 0;
-                        foreach (ZNetPeer p in ZNet.instance.GetPeers()) { if (PeerPlayerId(p) == targetPlayerID) { pr = p.m_uid; break; } }
+                        long targetPeer = 0;
+                        foreach (ZNetPeer p in ZNet.instance.GetPeers()) { if (PeerPlayerId(p) == targetPlayerID) { targetPeer = p.m_uid; break; } }
                         // The kill is forwarded to the target's own client, which handles it
                         // through the client branch below. The server peer is excluded so that it
                         // does not route back to itself.
-                        if (pr != 0 && pr != ServerPeerId()) { ZRoutedRpc.instance.InvokeRoutedRPC(pr, "AdminManager_Kill", new object[] { targetPlayerID }); Reply(sender, "Kill sent to the player.", false); }
+                        if (targetPeer != 0 && targetPeer != ServerPeerId()) { ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_Kill", new object[] { targetPlayerID }); Reply(sender, "Kill sent to the player.", false); }
                         else { Player target = FindPlayerById(targetPlayerID); if (target != null) { target.OnDeath(); Reply(sender, "Kill applied.", false); } else { Reply(sender, "Player is no longer available.", true); } }
                     }
                 }
@@ -647,11 +647,11 @@ namespace AdminManager
                     }
                     else
                     {
-                        long pr = 0;
-                        foreach (ZNetPeer p in ZNet.instance.GetPeers()) { if (PeerPlayerId(p) == targetPlayerID) { pr = p.m_uid; break; } }
+                        long targetPeer = 0;
+                        foreach (ZNetPeer p in ZNet.instance.GetPeers()) { if (PeerPlayerId(p) == targetPlayerID) { targetPeer = p.m_uid; break; } }
                         // Unlike kill, any matching peer is used, with no exclusion of the server
                         // peer.
-                        if (pr != 0) { ZRoutedRpc.instance.InvokeRoutedRPC(pr, "AdminManager_Respawn", new object[] { targetPlayerID }); Reply(sender, "Respawn sent to the player.", false); }
+                        if (targetPeer != 0) { ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_Respawn", new object[] { targetPlayerID }); Reply(sender, "Respawn sent to the player.", false); }
                         else { Reply(sender, "Player is no longer available.", true); }
                     }
                 }

@@ -89,8 +89,8 @@ namespace AdminManager
                     GUILayout.FlexibleSpace();
                     m_skipHours = GUILayout.HorizontalSlider(m_skipHours, 0f, 24f, GUILayout.Width(300f));
                     GUILayout.Label(Mathf.RoundToInt(m_skipHours) + "h", m_centerLabel, GUILayout.Width(36f));
-                    Texture2D tic;
-                    if (GUILayout.Button(new GUIContent("Skip Time", m_icons.TryGetValue("time", out tic) ? tic : m_sprites.PlaceholderIcon.texture), m_buttonStyle,
+                    Texture2D timeIcon;
+                    if (GUILayout.Button(new GUIContent("Skip Time", m_icons.TryGetValue("time", out timeIcon) ? timeIcon : m_sprites.PlaceholderIcon.texture), m_buttonStyle,
                         GUILayout.Width(120f), GUILayout.Height(30f))) SkipTime(m_skipHours);
                     GUILayout.FlexibleSpace();
                     GUILayout.EndHorizontal();
@@ -363,12 +363,12 @@ namespace AdminManager
         // Click the icon to toggle the action on the selected player.
         private void DrawPlayerToolCard(Player p, string label, string action)
         {
-            GUILayout.BeginVertical(GUILayout.Width(m_pCellW));
+            GUILayout.BeginVertical(GUILayout.Width(m_playerCellW));
             bool on = GetPlayerState(p, action);
             Color prev = GUI.color;
             GUI.color = on ? new Color(0.4f, 1f, 0.4f) : Color.white;
             if (GUILayout.Button(m_icons.ContainsKey(action) ? m_icons[action] : m_sprites.PlaceholderIcon.texture, m_cardStyle,
-                GUILayout.Width(m_pCellW - 4f), GUILayout.Height(m_pCellW)))
+                GUILayout.Width(m_playerCellW - 4f), GUILayout.Height(m_playerCellW)))
             {
                 // The toggle is recorded locally, sent to the network, and also applied directly
                 // when the target is the local player.
@@ -378,30 +378,30 @@ namespace AdminManager
                 if (p == Player.m_localPlayer) ApplyPlayerAction(p, action, next);
             }
             GUI.color = prev;
-            GUILayout.Label(label + (on ? " ON" : ""), m_centerLabel, GUILayout.Width(m_pCellW));
+            GUILayout.Label(label + (on ? " ON" : ""), m_centerLabel, GUILayout.Width(m_playerCellW));
             GUILayout.EndVertical();
         }
 
         private void DrawPlayerActionCard(string label, string iconKey, Action onClick)
         {
-            GUILayout.BeginVertical(GUILayout.Width(m_pCellW));
+            GUILayout.BeginVertical(GUILayout.Width(m_playerCellW));
             if (GUILayout.Button(m_icons.ContainsKey(iconKey) ? m_icons[iconKey] : m_sprites.PlaceholderIcon.texture, m_cardStyle,
-                GUILayout.Width(m_pCellW - 4f), GUILayout.Height(m_pCellW))) onClick();
-            GUILayout.Label(label, m_centerLabel, GUILayout.Width(m_pCellW));
+                GUILayout.Width(m_playerCellW - 4f), GUILayout.Height(m_playerCellW))) onClick();
+            GUILayout.Label(label, m_centerLabel, GUILayout.Width(m_playerCellW));
             GUILayout.EndVertical();
         }
 
         // Per-player mod-admin toggle, shown in the player grid.
         private void DrawPlayerAdminCard(Player p)
         {
-            GUILayout.BeginVertical(GUILayout.Width(m_pCellW));
+            GUILayout.BeginVertical(GUILayout.Width(m_playerCellW));
             bool on = IsModAdmin(p.GetPlayerID());
             Color prev = GUI.color;
             GUI.color = on ? new Color(0.4f, 1f, 0.4f) : Color.white;
             if (GUILayout.Button(m_icons.ContainsKey("admin") ? m_icons["admin"] : m_sprites.PlaceholderIcon.texture, m_cardStyle,
-                GUILayout.Width(m_pCellW - 4f), GUILayout.Height(m_pCellW))) ToggleAdmin(p.GetPlayerID());
+                GUILayout.Width(m_playerCellW - 4f), GUILayout.Height(m_playerCellW))) ToggleAdmin(p.GetPlayerID());
             GUI.color = prev;
-            GUILayout.Label("Admin" + (on ? " ON" : ""), m_centerLabel, GUILayout.Width(m_pCellW));
+            GUILayout.Label("Admin" + (on ? " ON" : ""), m_centerLabel, GUILayout.Width(m_playerCellW));
             GUILayout.EndVertical();
         }
 
@@ -464,9 +464,9 @@ namespace AdminManager
 
         private void DrawPermCard(string key, bool on, long? pid, string action)
         {
-            string full, part;
+            string full, label;
             // Falls back to the raw key when no label exists.
-            full = PermLabels.TryGetValue(key, out part) ? part : key;
+            full = PermLabels.TryGetValue(key, out label) ? label : key;
             GUILayout.BeginVertical(GUILayout.Width(m_cellW));
             Color prev = GUI.color;
             GUI.color = on ? new Color(0.4f, 1f, 0.4f) : Color.white;

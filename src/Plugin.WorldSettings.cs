@@ -303,7 +303,7 @@ namespace AdminManager
         private ZDOID m_inventoryCharacter = ZDOID.None;
         private float m_previewPitch = 12f;
         private float m_previewDistance = 4.2f;
-        private float m_cellW = 120f, m_cellH = 120f, m_pCellW = 96f, m_skipHours = 6f;
+        private float m_cellW = 120f, m_cellH = 120f, m_playerCellW = 96f, m_skipHours = 6f;
         private readonly HashSet<string> m_uiIcons = new HashSet<string>();
         private readonly HashSet<string> m_uiOverlayDone = new HashSet<string>();
         private Rect m_window = new Rect(20f, 20f, 360f, 520f);

@@ -213,8 +213,8 @@ namespace AdminManager
             // A server acting as host has no ZNetPeer for itself, so its own character ID comes
             // from ZNet directly.
             if (peer == ServerPeerId()) return ZNet.instance.LocalPlayerCharacterID;
-            var socket = ZNet.instance.GetPeer(peer);
-            return socket != null ? socket.m_characterID : ZDOID.None;
+            var connection = ZNet.instance.GetPeer(peer);
+            return connection != null ? connection.m_characterID : ZDOID.None;
         }
 
         private void BroadcastInvisibility()

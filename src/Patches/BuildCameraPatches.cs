@@ -143,15 +143,15 @@ namespace AdminManager.Patches
                     if (log != null) log.Invoke("patched GameCamera.UpdateCamera (build camera)");
                 }
 
-                MethodBase pu = AccessTools.Method(typeof(Player), "Update", Type.EmptyTypes);
-                if (pu == null)
+                MethodBase playerUpdate = AccessTools.Method(typeof(Player), "Update", Type.EmptyTypes);
+                if (playerUpdate == null)
                 {
                     if (logError != null) logError.Invoke("BuildCameraPatches: Player.Update not found");
                 }
                 else
                 {
                     harmony.Patch(
-                        pu,
+                        playerUpdate,
                         prefix: new HarmonyMethod(typeof(BuildCameraPatches).GetMethod("PlayerUpdatePrefix", BindingFlags.Static | BindingFlags.NonPublic)));
                     if (log != null) log.Invoke("patched Player.Update (build camera)");
                 }
@@ -433,8 +433,8 @@ namespace AdminManager.Patches
                 {
                     return;
                 }
-                Vector3 player3 = player.transform.position;
-                Vector3 station = player3;
+                Vector3 playerPosition = player.transform.position;
+                Vector3 station = playerPosition;
                 float range = BuildCam.WorkbenchMargin;
                 List<CraftingStation> stations = AllStations();
                 if (stations != null)
@@ -449,7 +449,7 @@ namespace AdminManager.Patches
                         {
                             continue;
                         }
-                        float dist = Vector3.Distance(s.transform.position, player3);
+                        float dist = Vector3.Distance(s.transform.position, playerPosition);
                         if (dist < best)
                         {
                             best = dist;
@@ -468,12 +468,12 @@ namespace AdminManager.Patches
                 }
                 // The player limit is applied second, so when the two limits disagree the 90m
                 // player radius wins.
-                Vector3 p2 = new Vector3(c.x - player3.x, 0f, c.z - player3.z);
-                if (p2.magnitude > BuildCam.LoadedAreaLimit)
+                Vector3 fromPlayer = new Vector3(c.x - playerPosition.x, 0f, c.z - playerPosition.z);
+                if (fromPlayer.magnitude > BuildCam.LoadedAreaLimit)
                 {
-                    p2 = p2.normalized * BuildCam.LoadedAreaLimit;
-                    c.x = player3.x + p2.x;
-                    c.z = player3.z + p2.z;
+                    fromPlayer = fromPlayer.normalized * BuildCam.LoadedAreaLimit;
+                    c.x = playerPosition.x + fromPlayer.x;
+                    c.z = playerPosition.z + fromPlayer.z;
                 }
                 cam.transform.position = c;
             }
