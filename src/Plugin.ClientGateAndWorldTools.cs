@@ -217,10 +217,10 @@
                 routed.Register<long, bool>("AdminManager_Teleport", RPC_Teleport);
                 routed.Register<int, Vector3, Quaternion>("AdminManager_TeleportApply", RPC_TeleportApply);
                 routed.Register<int, bool>("AdminManager_TeleportResult", RPC_TeleportResult);
-                routed.Register("AdminManager_GetRoster", (Action<long>)RPC_GetRoster);
+                routed.Register("AdminManager_GetRoster", RPC_GetRoster);
                 routed.Register<string>("AdminManager_Roster", RPC_Roster);
                 routed.Register<long>("AdminManager_OfflineBan", RPC_OfflineBan);
-                routed.Register("AdminManager_SaveWorld", (Action<long>)RPC_SaveWorld);
+                routed.Register("AdminManager_SaveWorld", RPC_SaveWorld);
             }
 
             /// <summary>
@@ -350,8 +350,8 @@
         // appear elsewhere.
         List<KnownPlayer> online = new List<KnownPlayer>(); foreach (KnownPlayer known in m_knownPlayers.Values) if (IsOnline(known.Id) && FindPlayerById(known.Id) == null) online.Add(known); if (online.Count == 0) return;
         GUILayout.Space(10f); GUILayout.Label("Other online players (outside character view)", m_centerLabel);
-        List<KnownPlayer> ordered = online; online.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
-        int rendered = 0; foreach (KnownPlayer known in ordered) { if (!IsOnline(known.Id)) continue; if (Player.m_localPlayer != null && known.Id == Player.m_localPlayer.GetPlayerID()) continue; rendered++; if (GUILayout.Button(known.Name, known.Id == m_teleportSelection ? m_tabActive : m_buttonStyle, GUILayout.Height(28f))) { m_teleportSelection = known.Id; RequestInventory(known.Id); } }
+        online.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+        int rendered = 0; foreach (KnownPlayer known in online) { if (!IsOnline(known.Id)) continue; if (Player.m_localPlayer != null && known.Id == Player.m_localPlayer.GetPlayerID()) continue; rendered++; if (GUILayout.Button(known.Name, known.Id == m_teleportSelection ? m_tabActive : m_buttonStyle, GUILayout.Height(28f))) { m_teleportSelection = known.Id; RequestInventory(known.Id); } }
         if (rendered == 0) GUILayout.Label("No other online players.", m_centerLabel);
         if (m_teleportSelection != 0L && IsOnline(m_teleportSelection)) { DrawTeleportTools(m_teleportSelection); DrawDistantFreezeTools(m_teleportSelection); DrawInventoryPreview(m_teleportSelection); }
     }

@@ -269,7 +269,7 @@ namespace AdminManager
                             (byte)(src.r * alpha + dst.r * (1f - alpha)),
                             (byte)(src.g * alpha + dst.g * (1f - alpha)),
                             (byte)(src.b * alpha + dst.b * (1f - alpha)),
-                            (byte)Mathf.Max((int)dst.a, (int)src.a));
+                            (byte)Mathf.Max(dst.a, src.a));
                     }
                 }
 
@@ -381,7 +381,7 @@ namespace AdminManager
                 // On the server the handler is called directly with the server's own peer id, so
                 // the same permission checks run as for a routed request.
                 if (ZNet.instance.IsServer()) { RPC_Action(ServerPeerId(), targetPlayerID, action, state); }
-                else { ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Action", new object[] { targetPlayerID, action, state }); }
+                else { ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Action", targetPlayerID, action, state); }
             }
             catch (Exception e) { Log.LogWarning("SendAction failed: " + e.Message); }
         }
@@ -394,7 +394,7 @@ namespace AdminManager
                 // for anyone else are dropped.
                 if (ZNet.instance == null) { if (targetPlayerID == (Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L)) Run(command); return; }
                 if (ZNet.instance.IsServer()) RPC_PlayerCommand(ServerPeerId(), targetPlayerID, command);
-                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_PlayerCommand", new object[] { targetPlayerID, command });
+                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_PlayerCommand", targetPlayerID, command);
             }
             catch (Exception e) { Log.LogWarning("SendPlayerCommand failed: " + e.Message); }
         }
@@ -410,7 +410,7 @@ namespace AdminManager
                     return;
                 }
                 if (ZNet.instance.IsServer()) RPC_Kill(ServerPeerId(), targetPlayerID);
-                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Kill", new object[] { targetPlayerID });
+                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Kill", targetPlayerID);
             }
             catch (Exception e) { Log.LogWarning("SendKill failed: " + e.Message); }
         }
@@ -425,7 +425,7 @@ namespace AdminManager
                     return;
                 }
                 if (ZNet.instance.IsServer()) RPC_Respawn(ServerPeerId(), targetPlayerID);
-                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Respawn", new object[] { targetPlayerID });
+                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Respawn", targetPlayerID);
             }
             catch (Exception e) { Log.LogWarning("SendRespawn failed: " + e.Message); }
         }
@@ -437,7 +437,7 @@ namespace AdminManager
                 Log.LogInfo("SendKick pid=" + targetPlayerID + " isServer=" + (ZNet.instance != null && ZNet.instance.IsServer()));
                 if (ZNet.instance == null) return;
                 if (ZNet.instance.IsServer()) RPC_Kick(ServerPeerId(), targetPlayerID);
-                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Kick", new object[] { targetPlayerID });
+                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Kick", targetPlayerID);
             }
             catch (Exception e) { Log.LogWarning("SendKick failed: " + e.Message); }
         }
@@ -448,7 +448,7 @@ namespace AdminManager
             {
                 if (ZNet.instance == null) return;
                 if (ZNet.instance.IsServer()) RPC_Ban(ServerPeerId(), targetPlayerID);
-                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Ban", new object[] { targetPlayerID });
+                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Ban", targetPlayerID);
             }
             catch (Exception e) { Log.LogWarning("SendBan failed: " + e.Message); }
         }
@@ -477,7 +477,7 @@ namespace AdminManager
                 // the server's own peer, is applied here only if it is the local player.
                 if (targetPeer != 0 && targetPeer != ServerPeerId())
                 {
-                    ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_ApplyCommand", new object[] { command });
+                    ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_ApplyCommand", command);
                 }
                 else if (Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == targetPlayerID && IsLocalCommand(command))
                 {
@@ -540,7 +540,7 @@ namespace AdminManager
                 }
                 else
                 {
-                    ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_SetAllowed", new object[] { pid, value });
+                    ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_SetAllowed", pid, value);
                 }
             }
             catch (Exception e)
@@ -610,7 +610,7 @@ namespace AdminManager
                         // The kill is forwarded to the target's own client, which handles it
                         // through the client branch below. The server peer is excluded so that it
                         // does not route back to itself.
-                        if (targetPeer != 0 && targetPeer != ServerPeerId()) { ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_Kill", new object[] { targetPlayerID }); Reply(sender, "Kill sent to the player.", false); }
+                        if (targetPeer != 0 && targetPeer != ServerPeerId()) { ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_Kill", targetPlayerID); Reply(sender, "Kill sent to the player.", false); }
                         else { Player target = FindPlayerById(targetPlayerID); if (target != null) { target.OnDeath(); Reply(sender, "Kill applied.", false); } else { Reply(sender, "Player is no longer available.", true); } }
                     }
                 }
@@ -651,7 +651,7 @@ namespace AdminManager
                         foreach (ZNetPeer p in ZNet.instance.GetPeers()) { if (PeerPlayerId(p) == targetPlayerID) { targetPeer = p.m_uid; break; } }
                         // Unlike kill, any matching peer is used, with no exclusion of the server
                         // peer.
-                        if (targetPeer != 0) { ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_Respawn", new object[] { targetPlayerID }); Reply(sender, "Respawn sent to the player.", false); }
+                        if (targetPeer != 0) { ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_Respawn", targetPlayerID); Reply(sender, "Respawn sent to the player.", false); }
                         else { Reply(sender, "Player is no longer available.", true); }
                     }
                 }
@@ -740,9 +740,9 @@ namespace AdminManager
 
         private static string PermFor(string command)
         {
-            // TrimStart with an empty array trims whitespace. For example, "skiptime 60" and
+            // Leading whitespace is trimmed. For example, "skiptime 60" and
             // "timescale" both map to "time", and "god on" maps to "god".
-            string c = (command ?? "").TrimStart(new char[0]).ToLowerInvariant();
+            string c = (command ?? "").TrimStart().ToLowerInvariant();
             if (c.StartsWith("skiptime") || c.StartsWith("time")) return "time";
             int sp = c.IndexOf(' ');
             // A leading space was already trimmed, so sp > 0 always cuts at the first argument.

@@ -162,17 +162,16 @@ namespace AdminManager
         {
             if (DenyQuarantined(sender)) return;
             if (ZNet.instance == null || !ZNet.instance.IsServer() || m_instance == null) return;
-            Plugin p = m_instance;
             if (!IsAdminSender(sender)) { ItemFeedback(sender, 0, false, "Permission denied: inventory actions are admin-only."); return; }
             InventoryAccess access;
-            if (!ValidItemToken(token) || amount < 1 || !p.m_inventoryAccess.TryGetValue(sender, out access) ||
+            if (!ValidItemToken(token) || amount < 1 || !m_instance.m_inventoryAccess.TryGetValue(sender, out access) ||
                 Time.unscaledTime > access.Expires || !access.Tokens.Contains(token))
             { ItemFeedback(sender, 0, false, "Preview expired or changed. Refresh the inventory first."); return; }
             if (IsProtectedInventory(sender, access.Character))
             { ItemFeedback(sender, access.ClientRequest, false, "The host's inventory is protected."); return; }
             // At most one operation per admin is in flight at a time; the rest are refused until
             // the result arrives or the 20-second expiry clears it.
-            foreach (ItemOperation pending in p.m_itemOperations.Values)
+            foreach (ItemOperation pending in m_instance.m_itemOperations.Values)
                 if (pending.Requester == sender)
                 { ItemFeedback(sender, access.ClientRequest, false, "An item action is already pending."); return; }
             ZDO zdo = ZDOMan.instance.GetZDO(access.Character);
@@ -191,8 +190,8 @@ namespace AdminManager
             // The server itself counts as a valid owner even though it is not in the peer list.
             if (owner != ServerPeerId() && ZNet.instance.GetPeer(owner) == null)
             { ItemFeedback(sender, access.ClientRequest, false, "The inventory's owner disconnected."); return; }
-            int id = ++p.m_nextItemOperation;
-            p.m_itemOperations[id] = new ItemOperation { Requester = sender, Owner = owner,
+            int id = ++m_instance.m_nextItemOperation;
+            m_instance.m_itemOperations[id] = new ItemOperation { Requester = sender, Owner = owner,
                 ClientRequest = access.ClientRequest, Expires = Time.unscaledTime + 20f };
             // The token is consumed only after every server-side check has passed and the
             // operation is recorded, so a request rejected earlier leaves the preview token usable
@@ -202,7 +201,7 @@ namespace AdminManager
             package.Write(amount); package.Write(delete); package.Write(dropPos);
             Log.LogInfo("Admin inventory request: actor=" + sender + " character=" + access.Character +
                 " delete=" + delete + " count=" + amount);
-            if (owner == ServerPeerId()) { package.SetPos(0); p.ApplyItemOperation(package, true); }
+            if (owner == ServerPeerId()) { package.SetPos(0); m_instance.ApplyItemOperation(package, true); }
             else ZRoutedRpc.instance.InvokeRoutedRPC(owner, "AdminManager_ItemApply", package);
         }
 
@@ -484,7 +483,7 @@ namespace AdminManager
             // told apart from the current one.
             m_inventoryTarget = target; m_inventoryCharacter = character; int request = ++m_inventoryClientRequest; m_inventoryPreview = null;
             Feedback("Requesting inventory preview...", false);
-            if (ZNet.instance == null || (object)ZRoutedRpc.instance == null) { Feedback("Not connected.", true); return; }
+            if (ZNet.instance == null || ZRoutedRpc.instance == null) { Feedback("Not connected.", true); return; }
             if (ZNet.instance.IsServer()) RPC_InventoryRequest(ServerPeerId(), request, target, character);
             else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_InventoryRequestV2", request, target, character);
         }

@@ -151,7 +151,7 @@ namespace AdminManager
             // Only the server-issued id and the character travel to the owner. The requester and
             // client request number stay on the server.
             ZRoutedRpc.instance.InvokeRoutedRPC(owner, "AdminManager_InventoryCaptureV2",
-                new object[] { id, character });
+                id, character);
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace AdminManager
                 Log.LogWarning("Inventory capture failed: " + ex);
             }
             ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_InventoryReplyV2",
-                new object[] { id, data });
+                id, data);
         }
 
         private static void RPC_InventoryReply(long sender, int id, string data)
@@ -233,7 +233,7 @@ namespace AdminManager
             else
             {
                 ZRoutedRpc.instance.InvokeRoutedRPC(requester, "AdminManager_InventorySnapshotV2",
-                    new object[] { clientRequest, data });
+                    clientRequest, data);
             }
         }
 

@@ -76,7 +76,7 @@ namespace AdminManager
                 if (ZNet.instance == null) return;
                 bool admin = !IsModAdmin(pid);
                 if (ZNet.instance.IsServer()) RPC_SetAdmin(ServerPeerId(), pid, admin);
-                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_SetAdmin", new object[] { pid, admin });
+                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_SetAdmin", pid, admin);
             }
             catch (Exception e) { Log.LogWarning("ToggleAdmin failed: " + e.Message); }
         }
@@ -92,7 +92,7 @@ namespace AdminManager
                 long id = pid ?? 0L;
                 bool allowed = !(pid.HasValue ? PlayerPerm(id, perm) : GlobalPerm(perm));
                 if (ZNet.instance.IsServer()) RPC_SetPerm(ServerPeerId(), scope, id, perm, allowed);
-                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_SetPerm", new object[] { scope, id, perm, allowed });
+                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_SetPerm", scope, id, perm, allowed);
             }
             catch (Exception e) { Log.LogWarning("TogglePerm failed: " + e.Message); }
         }
@@ -336,7 +336,7 @@ namespace AdminManager
             {
                 if (ZNet.instance == null) return;
                 if (ZNet.instance.IsServer()) RPC_Unban(ServerPeerId(), account);
-                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Unban", new object[] { account });
+                else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_Unban", account);
             }
             catch (Exception e) { Log.LogWarning("SendUnban failed: " + e.Message); }
         }
@@ -395,7 +395,7 @@ namespace AdminManager
         {
             if (ZNet.instance == null || ZRoutedRpc.instance == null) { Feedback("Load a world before using this action.", true); return; }
             if (ZNet.instance.IsServer()) RPC_ServerCommand(ServerPeerId(), command);
-            else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_ServerCommand", new object[] { command });
+            else ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), "AdminManager_ServerCommand", command);
         }
 
         private static void RPC_ServerCommand(long sender, string command)
@@ -435,7 +435,7 @@ namespace AdminManager
                     if (PeerPlayerId(peer) == targetPlayerID) { targetPeer = peer.m_uid; break; }
                 // A remote player changes its own character; the host's player is changed here.
                 if (targetPeer != 0 && targetPeer != ServerPeerId())
-                    ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_Apply", new object[] { action, state });
+                    ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer, "AdminManager_Apply", action, state);
                 else if (Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == targetPlayerID)
                     ApplyPlayerAction(Player.m_localPlayer, action, state);
                 else { Reply(sender, "Player is no longer available.", true); return; }

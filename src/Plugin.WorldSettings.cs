@@ -37,9 +37,9 @@ namespace AdminManager
 
         private void RegisterWorldSettings()
         {
-            ZRoutedRpc.instance.Register("AdminManager_GetWorldSettings", new Action<long>(RPC_GetWorldSettings));
-            ZRoutedRpc.instance.Register<ZPackage>("AdminManager_WorldSettingsSnapshot", new Action<long, ZPackage>(RPC_WorldSettingsSnapshot));
-            ZRoutedRpc.instance.Register<ZPackage>("AdminManager_SetWorldSettings", new Action<long, ZPackage>(RPC_SetWorldSettings));
+            ZRoutedRpc.instance.Register("AdminManager_GetWorldSettings", RPC_GetWorldSettings);
+            ZRoutedRpc.instance.Register<ZPackage>("AdminManager_WorldSettingsSnapshot", RPC_WorldSettingsSnapshot);
+            ZRoutedRpc.instance.Register<ZPackage>("AdminManager_SetWorldSettings", RPC_SetWorldSettings);
         }
 
         private static void RPC_GetWorldSettings(long sender)

@@ -529,8 +529,8 @@ namespace AdminManager
 
         private void RegisterChickenEggs()
         {
-            ZRoutedRpc.instance.Register("AdminManager_ChickenEgg", new Action<long>(RPC_ChickenEgg));
-            ZRoutedRpc.instance.Register<string>("AdminManager_ChickenEggResult", new Action<long, string>(RPC_ChickenEggResult));
+            ZRoutedRpc.instance.Register("AdminManager_ChickenEgg", RPC_ChickenEgg);
+            ZRoutedRpc.instance.Register<string>("AdminManager_ChickenEggResult", RPC_ChickenEggResult);
         }
 
         private void RequestChickenEgg()
