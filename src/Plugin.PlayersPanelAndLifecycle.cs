@@ -103,7 +103,7 @@ namespace AdminManager
             // The list takes 24% of the panel, capped at 164px. With contentWidth 1000, available
             // is 976, the list is 164 and details get 796.
             float listWidth = Math.Min(164f, available * 0.24f);
-            // The 16 matches the space inserted between the list and details at line 119.
+            // The 16 matches the space inserted between the list and details below.
             float detailsWidth = available - listWidth - 16f;
 
             GUIStyle panelStyle = new GUIStyle(m_listPanelStyle) { margin = new RectOffset(0, 0, 0, 0) };
