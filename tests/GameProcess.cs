@@ -44,13 +44,20 @@ namespace AdminManager.Tests
         public static GameProcess Join(string name, int port, string root = null, string extra = "") =>
             new GameProcess(name, root, "join 127.0.0.1:" + port + " " + extra);
 
+        // Tests run in parallel, and a restarted host keeps its port: a port is handed out once per run,
+        // so no test's client can reach another test's host.
+        static readonly HashSet<int> GivenPorts = new HashSet<int>();
+
         public static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                lock (GivenPorts) if (GivenPorts.Add(port)) return port;
+            }
         }
 
         // A private static rule of the plug-in, called by reflection; its own exception is rethrown.
